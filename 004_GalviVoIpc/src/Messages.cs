@@ -28,3 +28,5 @@ public sealed record ListBackendSessionsRequest(string ProviderId, string Worksp
 /// Supported tells an unsupported listing apart from a supported one that found no sessions.
 /// </summary>
 public sealed record ListBackendSessionsResponse(bool Supported, string? Reason, System.Collections.Generic.IReadOnlyList<BackendSessionDto> Sessions);
+
+public sealed record BackendSessionDto(string SessionId, string? Title, System.DateTimeOffset? UpdatedAt);
