@@ -1,0 +1,91 @@
+using System.IO;
+using System.Linq;
+using GalviVo.Core.Ide;
+using Xunit;
+
+namespace GalviVo.Tests.CoreIde
+{
+    public class PathAndOutputTests
+    {
+        private static readonly string[] Files =
+        {
+            "/src/App/Models/User.cs",
+            "/src/App/OldModels/User.cs",
+            "/src/App/Program.cs",
+            "/src/App/Program.cs",
+        };
+
+        [Theory]
+        [InlineData("Models/User.cs", "/src/App/Models/User.cs", 0)]
+        [InlineData(@"models\USER.cs", "/src/App/Models/User.cs", 0)]
+        [InlineData("./App//Program.cs", "/src/App/Program.cs", 0)]
+        [InlineData("/src/App/OldModels/../OldModels/User.cs", "/src/App/OldModels/User.cs", 0)]
+        [InlineData("User.cs", null, 2)]
+        [InlineData("ser.cs", null, 0)]
+        [InlineData("/other/User.cs", null, 0)]
+        [InlineData(" ", null, 0)]
+        public void Resolve_matches_whole_trailing_segments(string fragment, string found, int ambiguous)
+        {
+            var result = PathResolver.Resolve(fragment, Files);
+            Assert.Equal(found, result.Path);
+            Assert.Equal(found != null, result.IsMatch);
+            Assert.Equal(ambiguous, result.AmbiguousMatches.Count);
+        }
+
+        [Fact]
+        public void Output_tail_filters_and_keeps_the_last_lines()
+        {
+            string text = "Loaded a.dll\nWARN one\nfine\nwarn two\n";
+            Assert.Equal(new[] { "WARN one", "warn two" }, OutputTail.LinesContaining(text, "warn"));
+            Assert.Equal(4, OutputTail.LinesContaining(text, null).Count);
+            Assert.Empty(OutputTail.LinesContaining(string.Empty, null));
+
+            var all = OutputTail.LinesContaining(text, "");
+            Assert.Equal(new[] { "fine", "warn two" }, OutputTail.LastLines(all, 2));
+            Assert.Same(all, OutputTail.LastLines(all, null));
+            Assert.Same(all, OutputTail.LastLines(all, 10));
+        }
+
+        [Theory]
+        [InlineData("aaa\nbbb\nccc", 100, "aaa\nbbb\nccc", false)]
+        [InlineData("aaa\nbbb\nccc", 5, "ccc", true)]
+        [InlineData("aaa\nbbb\nccc", 7, "bbb\nccc", true)]
+        [InlineData("aaaaaaaaaa", 4, "aaaa", true)]
+        public void Keep_keeps_whole_lines_from_the_end(string text, int max, string expected, bool trimmed)
+        {
+            Assert.Equal(expected, OutputTail.Keep(text, max, out bool wasTrimmed));
+            Assert.Equal(trimmed, wasTrimmed);
+        }
+
+        [Fact]
+        public void Deduper_counts_an_entry_from_roslyn_and_the_error_list_once()
+        {
+            var deduper = new DiagnosticDeduper();
+            string file = Path.Combine(Path.GetTempPath(), "p", "A.cs");
+            Assert.True(deduper.TryAdd(file, 3, 5, "CS0168"));
+            Assert.False(deduper.TryAddErrorList(Path.Combine(Path.GetTempPath(), "p", ".", "A.cs"), 3, 5, "cs0168"));
+            Assert.True(deduper.TryAddErrorList(file, 3, 9, "CS0168"));
+            Assert.False(deduper.TryAddErrorList(file, 3, 9, "CS0168"));
+            Assert.True(deduper.TryAddErrorList(file, 3, 5, "CS0219"));
+        }
+
+        [Fact]
+        public void Error_payloads_are_readable_json()
+        {
+            string json = Json.Object(("error", "'a.cs' <b> \"q\""), ("count", 2), ("none", null));
+            Assert.Equal("{\"error\":\"'a.cs' <b> \\\"q\\\"\",\"count\":2,\"none\":null}", json);
+        }
+
+        [Fact]
+        public void Logs_append_and_never_throw()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "gv-log-" + System.Guid.NewGuid().ToString("N"), "x.log");
+            DiagnosticLog.AppendLine(path, "first");
+            DiagnosticLog.AppendLine(path, "second");
+            Assert.EndsWith("second", File.ReadAllLines(path).Last());
+            Assert.Equal(2, File.ReadAllLines(path).Length);
+            DiagnosticLog.AppendLine(Path.Combine(path, "under-a-file.log"), "lost");
+            Directory.Delete(Path.GetDirectoryName(path), true);
+        }
+    }
+}
