@@ -21,6 +21,9 @@ public abstract class ChatItemViewModel : ObservableObject
         CopyCommand = new RelayCommand(Copy);
     }
 
+    /// <summary>Whether the row came from the session's setup, before the first prompt.</summary>
+    public bool IsSessionSetup { get; set; }
+
     /// <summary>Whether this node is highlighted.</summary>
     public bool IsHighlighted
     {

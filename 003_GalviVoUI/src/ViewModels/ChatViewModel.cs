@@ -10,11 +10,7 @@ using System.Windows.Input;
 using GalviVo.Core;
 using GalviVo.Core.Ide;
 using GalviVo.Ipc;
-using GalviVo.Shell;
-using GalviVo.Shell.Sessions;
-using GalviVo.UI.Markdown;
 using GalviVo.UI.Mvvm;
-using GalviVo.UI.Sessions;
 
 namespace GalviVo.UI.ViewModels
 {
