@@ -42,12 +42,12 @@ namespace GalviVo.Ide
                 if (scope != DiagnosticScope.Compiler)
                     await AddAnalyzerDiagnosticsAsync(solution, minSeverity, fileFilter, diagnostics, deduper, cancellationToken).ConfigureAwait(false);
                 if (scope == DiagnosticScope.Full)
-                    await AddErrorListDiagnosticsAsync(diagnostics, deduper, true, minSeverity, fileFilter, cancellationToken).ConfigureAwait(false);
+                    await ReadErrorListTableAsync(minSeverity, fileFilter, true, deduper, diagnostics, cancellationToken).ConfigureAwait(false);
             }
             else
             {
                 // Without a workspace the Error List is the only source, whatever the scope.
-                await AddErrorListDiagnosticsAsync(diagnostics, deduper, false, minSeverity, fileFilter, cancellationToken).ConfigureAwait(false);
+                await ReadErrorListTableAsync(minSeverity, fileFilter, false, deduper, diagnostics, cancellationToken).ConfigureAwait(false);
             }
             // OrderByDescending is stable, so within a severity the order of collection is kept.
             return diagnostics.OrderByDescending(d => (int)d.Severity).ToList();

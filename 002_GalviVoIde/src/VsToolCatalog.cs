@@ -13,6 +13,7 @@ using EnvDTE80;
 using Microsoft.VisualStudio.Shell;
 using ErrorItem = EnvDTE80.ErrorItem;
 using VsThreadHelper = Microsoft.VisualStudio.Shell.ThreadHelper;
+using Breakpoints = GalviVo.Core.Ide.Breakpoints;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 
@@ -25,7 +26,8 @@ namespace GalviVo.Ide
         {
             var start = DateTime.UtcNow;
             var deadline = start + TimeSpan.FromMilliseconds(4000);
-            var sample = await CollectBuildDiagnosticsAsync(projectName, cancellationToken).ConfigureAwait(false);
+            var sample = new List<ToolDiagnostic>();
+            await ReadBuildTableAsync(projectName, DiagnosticSeverity.Warning, sample, cancellationToken).ConfigureAwait(false);
             var prevSig = Signature(sample);
             // The loop runs at least once even if the deadline has already passed, so the result
             // always reflects one sample taken after a poll interval rather than the first,
@@ -33,7 +35,8 @@ namespace GalviVo.Ide
             for (var samples = 0; samples == 0 || DateTime.UtcNow < deadline; samples++)
             {
                 await System.Threading.Tasks.Task.Delay(ErrorListPollIntervalMs, cancellationToken).ConfigureAwait(false);
-                sample = await CollectBuildDiagnosticsAsync(projectName, cancellationToken).ConfigureAwait(false);
+                sample = new List<ToolDiagnostic>();
+                await ReadBuildTableAsync(projectName, DiagnosticSeverity.Warning, sample, cancellationToken).ConfigureAwait(false);
                 var sig = Signature(sample);
                 // This checks only whether any error is present against the build outcome, not
                 // which errors. A failed build with zero errors listed keeps the loop sampling
@@ -142,7 +145,7 @@ namespace GalviVo.Ide
             if (argFailure != null)
                 return new ToolResult(true, Json.Object(("error", argFailure)));
 
-            var all = await CollectDiagnosticsAsync(scope, minSeverity, cancellationToken, fileFilter: fileFilter).ConfigureAwait(false);
+            var all = await CollectDiagnosticsAsync(minSeverity, fileFilter, cancellationToken, null, scope).ConfigureAwait(false);
             // Only the first 50 items are serialised; the counts describe everything collected,
             // so truncation is visible rather than silent.
             const int Limit = 50;
@@ -247,7 +250,7 @@ namespace GalviVo.Ide
             var solutionNotes = new List<string>(unreadableProjects);
             // Staleness is assessed after the build, so the notes describe projects that are still
             // out of date despite it.
-            var staleness = await AssessProjectStalenessAsync(solution, null, cancellationToken).ConfigureAwait(false);
+            var staleness = await ReportStaleProjectsAsync(solution, null, cancellationToken).ConfigureAwait(false);
             solutionNotes.AddRange(staleness.Select(n => n.Message));
 
             return await RunTestProjectsAsync(testProjects, filterSpec, configuration, resultsRoot, workspaceRoot, runSettings, solutionNotes, legacyAssemblies, cancellationToken).ConfigureAwait(false);
@@ -363,10 +366,10 @@ namespace GalviVo.Ide
                 resultKind = "breakpoints",
                 action = "set",
                 requestId = NewRequestId(),
-                note = (set == batch.Specs.Count
+                summary = (set == batch.Specs.Count
                     ? "Set " + Plural(set, "breakpoint") + "."
                     : $"Set {set} of {batch.Specs.Count} breakpoints; " + string.Join(", ", new[] { failed > 0 ? $"{failed} failed" : null, conflicts > 0 ? $"{conflicts} already taken by the user" : null }.Where(part => part != null)) + "."),
-                set, failed, conflicts, applied,
+                set, failed, conflicts, breakpoints = applied,
                 notes = notes.Count > 0 ? notes : null,
             };
             // The result is an error only when nothing was set, so partial success is returned as
