@@ -44,8 +44,6 @@ namespace GalviVo.Core.Ide
         BudgetExhausted,
         /// <summary>An array of primitives: its value summary stands for the elements.</summary>
         SummarizedArray,
-        /// <summary>Nodes that are no members (no type, e.g. "Raw View"); <see cref="DebugValueRules.IsRealMember"/>.</summary>
-        SyntheticNodes,
     }
 
     /// <summary>The wire spelling of omission reasons.</summary>
@@ -58,7 +56,6 @@ namespace GalviVo.Core.Ide
                 DebugOmissionReason.ChildLimit => "childLimit",
                 DebugOmissionReason.BudgetExhausted => "budgetExhausted",
                 DebugOmissionReason.SummarizedArray => "summarizedArray",
-                DebugOmissionReason.SyntheticNodes => "syntheticNodes",
                 _ => reason.ToString(),
             };
         }

@@ -12,7 +12,6 @@ namespace GalviVo.Core.Ide
     {
         private readonly object _gate = new object();
         private readonly List<string> _paths = new List<string>();
-        private readonly HashSet<string> _seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Records a written file; a repeat write keeps its first place.</summary>
         public void NoteFileWritten(string path)
@@ -21,7 +20,7 @@ namespace GalviVo.Core.Ide
             string canonical = AgentPath.Canonical(path);
             lock (_gate)
             {
-                if (_seen.Add(canonical)) _paths.Add(canonical);
+                if (!_paths.Contains(canonical, StringComparer.OrdinalIgnoreCase)) _paths.Add(canonical);
             }
         }
 

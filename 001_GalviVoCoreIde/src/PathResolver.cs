@@ -18,19 +18,14 @@ namespace GalviVo.Core.Ide
         public static PathResolution Resolve(string fragment, IEnumerable<string> candidates)
         {
             if (string.IsNullOrWhiteSpace(fragment) || candidates == null) return PathResolution.None;
-            var matches = new List<string>();
+            bool rooted = AgentPath.IsRooted(fragment);
+            string wantedPath = AgentPath.Canonical(fragment);
+            string[] wanted = Segments(fragment);
+            if (!rooted && wanted.Length == 0) return PathResolution.None;
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            if (AgentPath.IsRooted(fragment))
-            {
-                string wanted = AgentPath.Canonical(fragment);
-                matches.AddRange(candidates.Where(c => !string.IsNullOrWhiteSpace(c) && string.Equals(AgentPath.Canonical(c), wanted, StringComparison.OrdinalIgnoreCase) && seen.Add(AgentPath.Canonical(c))));
-            }
-            else
-            {
-                string[] wanted = Segments(fragment);
-                if (wanted.Length == 0) return PathResolution.None;
-                matches.AddRange(candidates.Where(c => !string.IsNullOrWhiteSpace(c) && EndsWith(Segments(c), wanted) && seen.Add(AgentPath.Canonical(c))));
-            }
+            var matches = candidates.Where(c => !string.IsNullOrWhiteSpace(c)
+                && (rooted ? string.Equals(AgentPath.Canonical(c), wantedPath, StringComparison.OrdinalIgnoreCase) : EndsWith(Segments(c), wanted))
+                && seen.Add(AgentPath.Canonical(c))).ToList();
             return matches.Count == 1 ? PathResolution.Found(matches[0])
                 : matches.Count > 1 ? PathResolution.Ambiguous(matches)
                 : PathResolution.None;

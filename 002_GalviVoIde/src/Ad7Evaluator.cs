@@ -163,7 +163,8 @@ namespace GalviVo.Ide
                     : !budget.TryTake() ? DebugOmissionReason.BudgetExhausted : (DebugOmissionReason?)null;
                 if (cut != null)
                 {
-                    omitted = new DebugOmitted(total.HasValue ? total.Value - read + 1 : 1, cut.Value, !total.HasValue, null);
+                    // The child in hand is the one left out whose name is known.
+                    omitted = new DebugOmitted(total.HasValue ? total.Value - read + 1 : 1, cut.Value, !total.HasValue, new[] { child.Name });
                     break;
                 }
                 children.Add(child);

@@ -14,7 +14,7 @@ namespace GalviVo.Ide
     /// <summary>One read of the Debug output pane: its text, or why there is none.</summary>
     internal sealed class DebugPaneRead
     {
-        private DebugPaneRead(DebugPaneOutcome outcome, string summary, string detail, string text)
+        private DebugPaneRead(DebugPaneOutcome outcome, string summary, string detail = null, string text = "")
         {
             Outcome = outcome;
             Summary = summary;
@@ -26,26 +26,26 @@ namespace GalviVo.Ide
 
         public string Summary { get; }
 
-        /// <summary>Visual Studio's own reason, when it gave one.</summary>
+        /// <summary>What to do about it, when the pane was never written.</summary>
         public string Detail { get; }
 
         /// <summary>The pane's text with "\n" line ends; empty unless <see cref="Outcome"/> is Read.</summary>
         public string Text { get; }
 
-        public static DebugPaneRead Read(string text) => new DebugPaneRead(DebugPaneOutcome.Read, null, null, text ?? string.Empty);
+        public static DebugPaneRead Read(string text) => new DebugPaneRead(DebugPaneOutcome.Read, null, text: text ?? string.Empty);
 
         public static DebugPaneRead NoOutputWindow(string reason) =>
-            new DebugPaneRead(DebugPaneOutcome.CouldNotRead, "the Output window could not be reached" + Reason(reason), reason, string.Empty);
+            new DebugPaneRead(DebugPaneOutcome.CouldNotRead, "the Output window could not be reached" + Reason(reason));
 
         public static DebugPaneRead SearchFailed(string reason) =>
-            new DebugPaneRead(DebugPaneOutcome.CouldNotRead, "the Output window's panes could not be searched for the Debug pane" + Reason(reason), reason, string.Empty);
+            new DebugPaneRead(DebugPaneOutcome.CouldNotRead, "the Output window's panes could not be searched for the Debug pane" + Reason(reason));
 
         public static DebugPaneRead NoDebugPane() =>
             new DebugPaneRead(DebugPaneOutcome.NeverWritten, "Nothing has been written to the Debug output yet: its pane appears once a debugging session starts.",
-                "Start debugging (or ask the user to), then read the output again.", string.Empty);
+                "Start debugging (or ask the user to), then read the output again.");
 
         public static DebugPaneRead Unreadable(string reason) =>
-            new DebugPaneRead(DebugPaneOutcome.CouldNotRead, "the Debug pane's text could not be read" + Reason(reason), reason, string.Empty);
+            new DebugPaneRead(DebugPaneOutcome.CouldNotRead, "the Debug pane's text could not be read" + Reason(reason));
 
         private static string Reason(string reason) => string.IsNullOrWhiteSpace(reason) ? "." : ": " + reason;
     }

@@ -38,7 +38,7 @@ namespace GalviVo.Ide
         /// <summary>Opens the file at a line, the same way open_file does.</summary>
         private Task OpenFileAsync(string path, int line)
         {
-            return Tools.CallAsync("open_file", Json.Object(("file", WorkspacePath.Absolute(path, _root)), ("line", line)), CancellationToken.None);
+            return Tools.CallAsync("open_file", Json.Object(("file", path), ("line", line)), CancellationToken.None);
         }
 
         /// <summary>Opens the file at the edit, found in the file as it is now.</summary>

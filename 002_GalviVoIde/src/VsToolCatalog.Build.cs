@@ -36,9 +36,8 @@ namespace GalviVo.Ide
             string projectArg;
             try
             {
-                var args = ReadArguments(argumentsJson);
-                clean = args.TryGetValue("clean", out var c) && c.ValueKind == JsonValueKind.True;
-                projectArg = Blank(Text(args, "project"))?.Trim();
+                clean = TryReadArgument(argumentsJson, "clean", out var c) && c.ValueKind == JsonValueKind.True;
+                projectArg = ReadOptionalString(argumentsJson, "project");
             }
             catch (JsonException)
             {

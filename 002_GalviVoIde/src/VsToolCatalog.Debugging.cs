@@ -58,29 +58,19 @@ namespace GalviVo.Ide
         /// </summary>
         private static List<BreakpointSpec> ReadBreakpointSpecs(string argumentsJson)
         {
-            var specs = new List<BreakpointSpec>();
-            if (string.IsNullOrWhiteSpace(argumentsJson)) return specs;
-            using var doc = JsonDocument.Parse(argumentsJson);
-            var root = doc.RootElement;
-            if (root.ValueKind != JsonValueKind.Object) throw new JsonException("the arguments must be a JSON object");
-            var items = root.TryGetProperty("breakpoints", out var list) && list.ValueKind == JsonValueKind.Array
-                ? list.EnumerateArray().ToList()
-                : new List<JsonElement> { root };
-            foreach (var item in items)
+            if (string.IsNullOrWhiteSpace(argumentsJson)) return new List<BreakpointSpec>();
+            var items = TryReadArgument(argumentsJson, "breakpoints", out var list) && list.ValueKind == JsonValueKind.Array
+                ? list.EnumerateArray().Select(item => item.ValueKind == JsonValueKind.Object ? item.GetRawText() : null).ToList()
+                : new List<string> { argumentsJson };
+            return items.Select(raw => raw == null ? null : new BreakpointSpec
             {
-                if (item.ValueKind != JsonValueKind.Object) { specs.Add(null); continue; }
-                string raw = item.GetRawText();
-                specs.Add(new BreakpointSpec
-                {
-                    File = ReadOptionalString(raw, "file"),
-                    Line = ReadOptionalInt(raw, "line") ?? 0,
-                    Condition = ReadOptionalString(raw, "condition"),
-                    HitCount = ReadOptionalInt(raw, "hitCount"),
-                    PrintMessage = ReadOptionalString(raw, "printMessage"),
-                    Reason = ReadOptionalString(raw, "reason"),
-                });
-            }
-            return specs;
+                File = ReadOptionalString(raw, "file"),
+                Line = ReadOptionalInt(raw, "line") ?? 0,
+                Condition = ReadOptionalString(raw, "condition"),
+                HitCount = ReadOptionalInt(raw, "hitCount"),
+                PrintMessage = ReadOptionalString(raw, "printMessage"),
+                Reason = ReadOptionalString(raw, "reason"),
+            }).ToList();
         }
 
         // ----------------------------- breakpoints ------------------------------

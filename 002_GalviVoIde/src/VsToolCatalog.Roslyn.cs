@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,7 +32,7 @@ namespace GalviVo.Ide
             {
                 if (type.IsAbstract || !typeof(CodeFixProvider).IsAssignableFrom(type)) continue;
                 var export = type.GetCustomAttribute<ExportCodeFixProviderAttribute>();
-                if (export == null || !export.Languages.Contains(LanguageNames.CSharp) || type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null) continue;
+                if (export == null || !export.Languages.Contains(LanguageNames.CSharp)) continue;
                 try
                 {
                     providers.Add((CodeFixProvider)Activator.CreateInstance(type, nonPublic: true));
@@ -172,29 +171,11 @@ namespace GalviVo.Ide
         }
 
         /// <summary>The 'symbol' argument; null when it is absent. Throws JsonException on malformed JSON.</summary>
-        private static string ReadSymbolArgument(string argumentsJson) => Text(ReadArguments(argumentsJson), "symbol");
+        private static string ReadSymbolArgument(string argumentsJson) => ReadOptionalString(argumentsJson, "symbol");
 
         /// <summary>The 'symbol' and 'newName' arguments. Throws JsonException on malformed JSON.</summary>
-        private static (string Symbol, string NewName) ReadRenameArguments(string argumentsJson)
-        {
-            var args = ReadArguments(argumentsJson);
-            return (Text(args, "symbol"), Text(args, "newName"));
-        }
-
-        /// <summary>The arguments by name; none when absent or not an object. Throws JsonException on malformed JSON.</summary>
-        private static Dictionary<string, JsonElement> ReadArguments(string argumentsJson)
-        {
-            var args = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
-            if (string.IsNullOrWhiteSpace(argumentsJson)) return args;
-            using var doc = JsonDocument.Parse(argumentsJson);
-            if (doc.RootElement.ValueKind == JsonValueKind.Object)
-                foreach (var property in doc.RootElement.EnumerateObject()) args[property.Name] = property.Value.Clone();
-            return args;
-        }
-
-        /// <summary>A string argument; null when absent or not a string.</summary>
-        private static string Text(Dictionary<string, JsonElement> args, string name) =>
-            args.TryGetValue(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        private static (string Symbol, string NewName) ReadRenameArguments(string argumentsJson) =>
+            (ReadOptionalString(argumentsJson, "symbol"), ReadOptionalString(argumentsJson, "newName"));
 
         /// <summary>A name C# accepts for a declaration: identifier characters and not a reserved keyword.</summary>
         private static bool IsValidIdentifier(string name)
@@ -213,15 +194,14 @@ namespace GalviVo.Ide
         /// </summary>
         private static (DiagnosticScope Scope, DiagnosticSeverity MinSeverity, string FileFilter, string Failure) ReadDiagnosticsArgs(string argumentsJson)
         {
-            var args = ReadArguments(argumentsJson);
-            string scopeText = Text(args, "scope"), severityText = Text(args, "minSeverity");
+            string scopeText = ReadOptionalString(argumentsJson, "scope"), severityText = ReadOptionalString(argumentsJson, "minSeverity");
             var scope = DiagnosticScope.Full;
             var minSeverity = DiagnosticSeverity.Warning;
-            if (scopeText != null && !(Enum.TryParse(scopeText.Trim(), true, out scope) && Enum.IsDefined(typeof(DiagnosticScope), scope)))
+            if (scopeText != null && !(Enum.TryParse(scopeText, true, out scope) && Enum.IsDefined(typeof(DiagnosticScope), scope)))
                 return (scope, minSeverity, null, $"unknown scope '{scopeText}' — use 'compiler', 'analyzers' (compiler and analyzers) or 'full' (also the Error List; the default).");
-            if (severityText != null && !(Enum.TryParse(severityText.Trim(), true, out minSeverity) && Enum.IsDefined(typeof(DiagnosticSeverity), minSeverity)))
+            if (severityText != null && !(Enum.TryParse(severityText, true, out minSeverity) && Enum.IsDefined(typeof(DiagnosticSeverity), minSeverity)))
                 return (scope, minSeverity, null, $"unknown minSeverity '{severityText}' — use 'error', 'warning' (the default), 'info' or 'hidden'.");
-            return (scope, minSeverity, Blank(Text(args, "file"))?.Trim(), null);
+            return (scope, minSeverity, ReadOptionalString(argumentsJson, "file"), null);
         }
 
         /// <summary>How many diagnostics each code has, most frequent first.</summary>
@@ -373,12 +353,9 @@ namespace GalviVo.Ide
         #region apply_code_fix — arguments, diagnostics at a place, providers and fix-all
 
         /// <summary>apply_code_fix's arguments; a missing line or column is 0. Throws JsonException on malformed JSON.</summary>
-        private static (string File, int Line, int Column, string DiagnosticId, string FixTitle, string Scope) ReadFixArguments(string argumentsJson)
-        {
-            var args = ReadArguments(argumentsJson);
-            int Number(string name) => args.TryGetValue(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int n) ? n : 0;
-            return (Text(args, "file"), Number("line"), Number("column"), Blank(Text(args, "diagnosticId"))?.Trim(), Blank(Text(args, "fixTitle")), Text(args, "scope"));
-        }
+        private static (string File, int Line, int Column, string DiagnosticId, string FixTitle, string Scope) ReadFixArguments(string argumentsJson) =>
+            (ReadOptionalString(argumentsJson, "file"), ReadOptionalInt(argumentsJson, "line") ?? 0, ReadOptionalInt(argumentsJson, "column") ?? 0,
+                ReadOptionalString(argumentsJson, "diagnosticId"), ReadOptionalString(argumentsJson, "fixTitle"), ReadOptionalString(argumentsJson, "scope"));
 
         /// <summary>
         /// The solution's document a path or path fragment names. When it names several, none is

@@ -95,10 +95,10 @@ public sealed record McpRosterDto(IReadOnlyList<McpServerStatusDto> Servers);
 public sealed record McpServerStatusDto(string Name, string Status);
 
 /// <summary>
-/// Token and cost figures; a null figure is one this event does not report. ContextTokens is the
-/// context watermark of the last API call, TotalTokens and CostUsd are cumulative.
+/// Token figures; a null figure is one this event does not report. ContextTokens is the
+/// context watermark of the last API call, TotalTokens is cumulative.
 /// </summary>
-public sealed record UsageDto(long? ContextTokens = null, long? ContextWindow = null, long? TotalTokens = null, decimal? CostUsd = null);
+public sealed record UsageDto(long? ContextTokens = null, long? TotalTokens = null);
 
 /// <summary>
 /// A tool call's permission record. Kind: agentDecided, allowed, denied, allowedByRule,

@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 
@@ -14,24 +13,14 @@ namespace Microsoft.VisualStudio.StandIn
 {
     public class Automation : DispatchProxy
     {
-        private static readonly ConditionalWeakTable<object, Dictionary<Type, object>> Proxies = new ConditionalWeakTable<object, Dictionary<Type, object>>();
-
         private object _target;
 
-        /// <summary>The one proxy of <typeparamref name="T"/> over <paramref name="target"/> (null stays null).</summary>
+        /// <summary>A proxy of <typeparamref name="T"/> over <paramref name="target"/>.</summary>
         public static T As<T>(object target) where T : class
         {
-            if (target == null) return null;
-            var byType = Proxies.GetOrCreateValue(target);
-            lock (byType)
-            {
-                if (!byType.TryGetValue(typeof(T), out object proxy))
-                {
-                    byType[typeof(T)] = proxy = Create<T, Automation>();
-                    ((Automation)proxy)._target = target;
-                }
-                return (T)proxy;
-            }
+            T proxy = Create<T, Automation>();
+            ((Automation)(object)proxy)._target = target;
+            return proxy;
         }
 
         /// <summary>The plain object behind a proxy.</summary>
@@ -54,21 +43,14 @@ namespace Microsoft.VisualStudio.StandIn
     }
 
     /// <summary>A 1-based automation collection of proxies.</summary>
-    public class AutomationList<T> : IEnumerable where T : class
+    public class AutomationList<T> : IEnumerable
     {
         internal readonly List<T> Items = new List<T>();
 
-        public int Count { get { lock (Items) return Items.Count; } }
+        public int Count => Items.Count;
 
-        public IEnumerator GetEnumerator() { lock (Items) return Items.ToList().GetEnumerator(); }
+        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
 
-        public T Item(object index)
-        {
-            lock (Items)
-            {
-                return (index is int i ? (i >= 1 && i <= Items.Count ? Items[i - 1] : null) : Items.FirstOrDefault(item => Equals(typeof(T).GetProperty("Name")?.GetValue(item), index)))
-                    ?? throw new ArgumentException($"no item {index}", nameof(index));
-            }
-        }
+        public T Item(object index) => Items[(int)index - 1];
     }
 }

@@ -23,9 +23,6 @@ using Microsoft.VisualStudio.Shell;
 
 namespace Microsoft.VisualStudio.StandIn
 {
-    /// <summary>The stopping event handed to IDebugEventCallback2.Event.</summary>
-    public interface IStoppingEvent : IDebugEvent2, IDebugBreakpointEvent2 { }
-
     /// <summary>What an evaluation's script sees: the frame's locals.</summary>
     public sealed class ScriptGlobals
     {
@@ -55,13 +52,13 @@ namespace Microsoft.VisualStudio.StandIn
 
         public int AdviseDebugEventCallback(object punkDebuggerEvents)
         {
-            if (punkDebuggerEvents is IDebugEventCallback2 callback) lock (_callbacks) _callbacks.Add(callback);
+            _callbacks.Add((IDebugEventCallback2)punkDebuggerEvents);
             return 0;
         }
 
         public int UnadviseDebugEventCallback(object punkDebuggerEvents)
         {
-            lock (_callbacks) _callbacks.Remove(punkDebuggerEvents as IDebugEventCallback2);
+            _callbacks.Remove((IDebugEventCallback2)punkDebuggerEvents);
             return 0;
         }
 
@@ -71,19 +68,11 @@ namespace Microsoft.VisualStudio.StandIn
             file = Path.GetFullPath(file);
             var frame = new FrameObject(file, line, method, locals);
             CurrentMode = dbgDebugMode.dbgBreakMode;
-            lock (_breakpoints.Items) BreakpointLastHit = _breakpoints.Items.FirstOrDefault(b => b.Enabled && b.FileLine == line && string.Equals(b.File, file, StringComparison.OrdinalIgnoreCase));
+            BreakpointLastHit = _breakpoints.Items.FirstOrDefault(b => b.Enabled && b.FileLine == line && string.Equals(b.File, file, StringComparison.OrdinalIgnoreCase));
             LastBreakReason = BreakpointLastHit != null ? dbgEventReason.dbgEventReasonBreakpoint : dbgEventReason.dbgEventReasonUserBreak;
-            Guid riid = typeof(IDebugBreakpointEvent2).GUID;
-            List<IDebugEventCallback2> callbacks;
-            lock (_callbacks) callbacks = _callbacks.ToList();
-            foreach (IDebugEventCallback2 callback in callbacks)
-                callback.Event(null, null, null, Automation.As<IDebugThread2>(frame), Automation.As<IStoppingEvent>(new object()), ref riid, (uint)enum_EVENTATTRIBUTES.EVENT_SYNC_STOP);
-        }
-
-        internal void Continue()
-        {
-            ThreadHelper.ThrowIfNotOnUIThread();
-            CurrentMode = dbgDebugMode.dbgRunMode;
+            Guid riid = typeof(IDebugEvent2).GUID;
+            foreach (IDebugEventCallback2 callback in _callbacks.ToList())
+                callback.Event(null, null, null, Automation.As<IDebugThread2>(frame), Automation.As<IDebugEvent2>(new object()), ref riid, (uint)enum_EVENTATTRIBUTES.EVENT_SYNC_STOP);
         }
     }
 
@@ -93,9 +82,8 @@ namespace Microsoft.VisualStudio.StandIn
         public Breakpoints Add(string Function, string File, int Line, int Column, string Condition, dbgBreakpointConditionType ConditionType,
             string Language, string Data, int DataCount, string Address, int HitCount, dbgHitCountType HitCountType)
         {
-            if (string.IsNullOrEmpty(File) || Line < 1) throw new ArgumentException("The stand-in sets file-and-line breakpoints only.");
-            var breakpoint = Automation.As<Breakpoint2>(new BreakpointObject(this) { File = Path.GetFullPath(File), FileLine = Line, Condition = Condition ?? "", HitCountTarget = HitCount });
-            lock (Items) Items.Add(breakpoint);
+            var breakpoint = Automation.As<Breakpoint2>(new BreakpointObject(this) { File = Path.GetFullPath(File), FileLine = Line, Condition = Condition, HitCountTarget = HitCount });
+            Items.Add(breakpoint);
             var added = new BreakpointsObject();
             added.Items.Add(breakpoint);
             return Automation.As<Breakpoints>(added);
@@ -112,14 +100,14 @@ namespace Microsoft.VisualStudio.StandIn
         public int FileLine { get; set; }
         public string Condition { get; set; }
         public int HitCountTarget { get; set; }
-        public bool Enabled { get; set; } = true;
+        public bool Enabled => true;
         public string Tag { get; set; } = "";
         public string Message { get; set; } = "";
         public bool BreakWhenHit { get; set; } = true;
 
         public void Delete()
         {
-            lock (_owner.Items) _owner.Items.RemoveAll(b => Automation.TargetOf<BreakpointObject>(b) == this);
+            _owner.Items.RemoveAll(b => Automation.TargetOf<BreakpointObject>(b) == this);
         }
     }
 
@@ -163,7 +151,7 @@ namespace Microsoft.VisualStudio.StandIn
 
         public int EnumFrameInfo(enum_FRAMEINFO_FLAGS dwFieldSpec, uint nRadix, out IEnumDebugFrameInfo2 ppEnum)
         {
-            var info = new FRAMEINFO { m_dwValidFields = dwFieldSpec, m_bstrFuncName = _method, m_pFrame = Automation.As<IDebugStackFrame2>(this), m_fHasDebugInfo = 1 };
+            var info = new FRAMEINFO { m_bstrFuncName = _method, m_pFrame = Automation.As<IDebugStackFrame2>(this) };
             ppEnum = Automation.As<IEnumDebugFrameInfo2>(new Ad7Enum<FRAMEINFO>(new[] { info }));
             return 0;
         }
@@ -176,14 +164,14 @@ namespace Microsoft.VisualStudio.StandIn
 
         public int GetName(enum_GETNAME_TYPE gnType, out string pbstrFileName)
         {
-            pbstrFileName = gnType == enum_GETNAME_TYPE.GN_FILENAME || gnType == enum_GETNAME_TYPE.GN_MONIKERNAME ? _file : Path.GetFileName(_file);
+            pbstrFileName = _file;
             return 0;
         }
 
         /// <summary>The stopped line, 0-based.</summary>
         public int GetStatementRange(TEXT_POSITION[] pBegPosition, TEXT_POSITION[] pEndPosition)
         {
-            foreach (TEXT_POSITION[] position in new[] { pBegPosition, pEndPosition }) if (position?.Length > 0) position[0] = new TEXT_POSITION { dwLine = (uint)(_line - 1) };
+            pBegPosition[0] = pEndPosition[0] = new TEXT_POSITION { dwLine = (uint)(_line - 1) };
             return 0;
         }
 
@@ -212,7 +200,7 @@ namespace Microsoft.VisualStudio.StandIn
             var run = Task.Run(() => Run(code));
             try
             {
-                if (!run.Wait(timeout == 0 ? -1 : (int)Math.Min(timeout, int.MaxValue))) return Value.Error(code, "Evaluation timed out");
+                if (!run.Wait((int)timeout)) return Value.Error(code, "Evaluation timed out");
                 return run.Result;
             }
             catch (AggregateException e) when (e.InnerException is CompilationErrorException compile)
@@ -243,7 +231,6 @@ namespace Microsoft.VisualStudio.StandIn
                     _state = CSharpScript.RunAsync(declarations, options, new ScriptGlobals(_locals), typeof(ScriptGlobals)).GetAwaiter().GetResult();
                 }
                 _state = _state.ContinueWithAsync(code).GetAwaiter().GetResult();
-                foreach (ScriptVariable variable in _state.Variables.Where(v => _locals.ContainsKey(v.Name))) _locals[variable.Name] = variable.Value;
                 Compilation compilation = _state.Script.GetCompilation();
                 SyntaxTree tree = compilation.SyntaxTrees.Last();
                 var statement = tree.GetRoot().DescendantNodes().OfType<GlobalStatementSyntax>().LastOrDefault()?.Statement as ExpressionStatementSyntax;
@@ -303,7 +290,7 @@ namespace Microsoft.VisualStudio.StandIn
 
         public int GetPropertyInfo(enum_DEBUGPROP_INFO_FLAGS dwFields, uint dwRadix, uint dwTimeout, IDebugReference2[] rgpArgs, uint dwArgCount, DEBUG_PROPERTY_INFO[] pPropertyInfo)
         {
-            pPropertyInfo[0] = Info(dwFields);
+            pPropertyInfo[0] = Info();
             return 0;
         }
 
@@ -333,14 +320,11 @@ namespace Microsoft.VisualStudio.StandIn
                     }
                 });
             }
-            ppEnum = Automation.As<IEnumDebugPropertyInfo2>(new Ad7Enum<DEBUG_PROPERTY_INFO>(children.Select(c => c.Info(dwFields)).ToArray()));
+            ppEnum = Automation.As<IEnumDebugPropertyInfo2>(new Ad7Enum<DEBUG_PROPERTY_INFO>(children.Select(c => c.Info()).ToArray()));
             return 0;
         }
 
-        private DEBUG_PROPERTY_INFO Info(enum_DEBUGPROP_INFO_FLAGS fields) => new DEBUG_PROPERTY_INFO
-        {
-            dwFields = fields, bstrName = _name, bstrFullName = _fullName, bstrType = _type, bstrValue = _text, pProperty = Automation.As<IDebugProperty2>(this), dwAttrib = _attributes,
-        };
+        private DEBUG_PROPERTY_INFO Info() => new DEBUG_PROPERTY_INFO { bstrName = _name, bstrType = _type, bstrValue = _text, dwAttrib = _attributes };
 
         private static bool IsScalar(object value) => value == null || value is string || value is decimal || value is Enum || value.GetType().IsPrimitive;
 

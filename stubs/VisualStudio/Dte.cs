@@ -36,7 +36,7 @@ namespace Microsoft.VisualStudio.StandIn
             });
         }
 
-        internal OutputPaneObject DebugPane { get; } = new OutputPaneObject("Debug", VSConstants.OutputWindowPaneGuid.DebugPane_guid.ToString("B").ToUpperInvariant());
+        internal OutputPaneObject DebugPane { get; } = new OutputPaneObject();
 
         /// <summary>Where devenv.exe would be: Visual Studio's tools (vstest.console) lie beside it.</summary>
         public string FullName => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devenv.exe");
@@ -53,18 +53,12 @@ namespace Microsoft.VisualStudio.StandIn
 
         public Document ActiveDocument { get; private set; }
 
-        /// <summary>ItemOperations.OpenFile: opens the document (once) and makes it the active one.</summary>
+        /// <summary>ItemOperations.OpenFile: opens the document (once); activating its window makes it the active one.</summary>
         public Window OpenFile(string FileName, string ViewKind)
         {
             string path = Path.GetFullPath(FileName);
-            if (!File.Exists(path)) throw new FileNotFoundException("The file does not exist.", path);
-            Document document;
-            lock (_documents.Items)
-            {
-                document = _documents.Items.FirstOrDefault(d => string.Equals(d.FullName, path, StringComparison.OrdinalIgnoreCase));
-                if (document == null) _documents.Items.Add(document = Automation.As<Document>(new DocumentObject(this, path)));
-            }
-            ActiveDocument = document;
+            Document document = _documents.Items.FirstOrDefault(d => string.Equals(d.FullName, path, StringComparison.OrdinalIgnoreCase));
+            if (document == null) _documents.Items.Add(document = Automation.As<Document>(new DocumentObject(this, path)));
             return Automation.As<Window>(Automation.TargetOf<DocumentObject>(document));
         }
 
@@ -77,8 +71,6 @@ namespace Microsoft.VisualStudio.StandIn
 
             public string FullName { get; }
 
-            public string Name => Path.GetFileName(FullName);
-
             /// <summary>Applied changes reach the file at once, so an open document has nothing unsaved.</summary>
             public bool Saved => true;
 
@@ -89,15 +81,6 @@ namespace Microsoft.VisualStudio.StandIn
             public void Activate() => _dte.ActiveDocument = Automation.As<Document>(this);
 
             public void GotoLine(int Line, bool Select) => CurrentLine = Line;
-
-            /// <summary>Writes the workspace's text of the file.</summary>
-            public vsSaveStatus Save(string FileName)
-            {
-                var solution = _dte._host.Workspace.CurrentSolution;
-                var text = solution.GetDocumentIdsWithFilePath(FullName).Select(id => solution.GetDocument(id).GetTextAsync().Result).FirstOrDefault();
-                if (text != null) File.WriteAllText(string.IsNullOrEmpty(FileName) ? FullName : FileName, text.ToString(), text.Encoding ?? new System.Text.UTF8Encoding(false));
-                return vsSaveStatus.vsSaveSucceeded;
-            }
         }
     }
 
@@ -106,8 +89,12 @@ namespace Microsoft.VisualStudio.StandIn
         internal SolutionObject(VisualStudioHost host)
         {
             FullName = host.SolutionFile;
+            // Kind is vsProjectKind for C#.
             foreach (var (name, path) in ProjectFile.InSolution(FullName))
-                ProjectList.Items.Add(Automation.As<Project>(new ProjectObject(name, path, path.Substring(Path.GetDirectoryName(FullName).Length + 1).Replace('/', '\\'))));
+                ProjectList.Items.Add(Automation.As<Project>(new
+                {
+                    Name = name, FullName = path, UniqueName = path.Substring(Path.GetDirectoryName(FullName).Length + 1).Replace('/', '\\'), Kind = "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}",
+                }));
             SolutionBuild = Automation.As<SolutionBuild>(new SolutionBuildObject(host, ProjectList));
         }
 
@@ -119,47 +106,10 @@ namespace Microsoft.VisualStudio.StandIn
 
         public SolutionBuild SolutionBuild { get; }
 
+        /// <summary>An item of the file when a project compiles it as the files are on disk now (SDK projects pick up new files), else null.</summary>
         public ProjectItem FindProjectItem(string FileName) =>
-            ProjectList.Items.SelectMany(p => p.ProjectItems.Cast<ProjectItem>()).FirstOrDefault(i => string.Equals(i.get_FileNames(1), Path.GetFullPath(FileName), StringComparison.OrdinalIgnoreCase));
-    }
-
-    internal sealed class ProjectObject
-    {
-        internal ProjectObject(string name, string path, string uniqueName) { Name = name; FullName = path; UniqueName = uniqueName; }
-
-        public string Name { get; }
-
-        public string FullName { get; }
-
-        public string UniqueName { get; }
-
-        /// <summary>vsProjectKind for C#.</summary>
-        public string Kind => "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}";
-
-        /// <summary>The compiled files as they are on disk now (SDK projects pick up new files).</summary>
-        public ProjectItems ProjectItems
-        {
-            get
-            {
-                var items = new AutomationList<ProjectItem>();
-                items.Items.AddRange(new ProjectFile(FullName).CompileFiles().Select(f => Automation.As<ProjectItem>(new ItemObject(f))));
-                return Automation.As<ProjectItems>(items);
-            }
-        }
-
-        private sealed class ItemObject
-        {
-            private readonly string _path;
-
-            internal ItemObject(string path) { _path = path; }
-
-            public string Name => Path.GetFileName(_path);
-
-            public Project SubProject => null;
-
-            public string get_FileNames(short index) => _path;
-        }
-
+            ProjectList.Items.Any(p => new ProjectFile(p.FullName).CompileFiles().Contains(Path.GetFullPath(FileName), StringComparer.OrdinalIgnoreCase))
+                ? Automation.As<ProjectItem>(new { Name = Path.GetFileName(FileName) }) : null;
     }
 
     internal sealed class SolutionBuildObject
@@ -176,34 +126,30 @@ namespace Microsoft.VisualStudio.StandIn
 
         public SolutionConfiguration ActiveConfiguration => Automation.As<SolutionConfiguration>(new { Name = "Debug" });
 
-        public void Build(bool WaitForBuildToFinish) => Start(null, true, WaitForBuildToFinish);
+        public void Build(bool WaitForBuildToFinish) => Start(null, true);
 
-        public void Clean(bool WaitForCleanToFinish) => Start(null, false, WaitForCleanToFinish);
+        public void Clean(bool WaitForCleanToFinish) => Start(null, false);
 
         public void BuildProject(string SolutionConfiguration, string ProjectUniqueName, bool WaitForBuildToFinish) =>
-            Start(_projects.Items.FirstOrDefault(p => ProjectUniqueName == p.UniqueName || ProjectUniqueName == p.Name || ProjectUniqueName == p.FullName)?.Name
-                ?? throw new ArgumentException($"no project '{ProjectUniqueName}' in the solution"), true, WaitForBuildToFinish);
+            Start(_projects.Items.First(p => p.UniqueName == ProjectUniqueName).Name, true);
 
-        /// <summary>On the UI thread: Error List cleared and UpdateSolution_Begin; the compile (in the background unless waiting); back on the UI thread the Error List, Done and UpdateSolution_Done.</summary>
-        private void Start(string project, bool compile, bool wait)
+        /// <summary>On the UI thread: Error List cleared and UpdateSolution_Begin; the compile in the background; back on the UI thread the Error List, Done and UpdateSolution_Done.</summary>
+        private void Start(string project, bool compile)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
-            if (BuildState == vsBuildState.vsBuildStateInProgress) throw new InvalidOperationException("A build is already in progress.");
             BuildState = vsBuildState.vsBuildStateInProgress;
-            lock (_host.ErrorItems.Items) _host.ErrorItems.Items.Clear();
+            _host.ErrorItems.Items.Clear();
             int cancel = 0;
             foreach (IVsUpdateSolutionEvents sink in _host.BuildManager.Sinks) sink.UpdateSolution_Begin(ref cancel);
-            if (wait)
-            {
-                Finish(compile ? Compile(project) : (new List<ErrorItem>(), 0));
-                return;
-            }
             _host.JoinableTaskFactory.RunAsync(async () =>
             {
                 await TaskScheduler.Default;
-                var result = compile ? Compile(project) : (new List<ErrorItem>(), 0);
+                var (items, failed) = compile ? Compile(project) : (new List<ErrorItem>(), 0);
                 await _host.JoinableTaskFactory.SwitchToMainThreadAsync();
-                Finish(result);
+                _host.ErrorItems.Items.AddRange(items);
+                LastBuildInfo = failed;
+                BuildState = vsBuildState.vsBuildStateDone;
+                foreach (IVsUpdateSolutionEvents sink in _host.BuildManager.Sinks) sink.UpdateSolution_Done(failed == 0 ? 1 : 0, 1, 0);
             });
         }
 
@@ -240,14 +186,6 @@ namespace Microsoft.VisualStudio.StandIn
                 return (items, 1);
             }
         }
-
-        private void Finish((List<ErrorItem> Items, int Failed) result)
-        {
-            lock (_host.ErrorItems.Items) _host.ErrorItems.Items.AddRange(result.Items);
-            LastBuildInfo = result.Failed;
-            BuildState = vsBuildState.vsBuildStateDone;
-            foreach (IVsUpdateSolutionEvents sink in _host.BuildManager.Sinks) sink.UpdateSolution_Done(result.Failed == 0 ? 1 : 0, 1, 0);
-        }
     }
 
     /// <summary>SVsSolutionBuildManager: the sinks that hear builds begin and end.</summary>
@@ -256,33 +194,29 @@ namespace Microsoft.VisualStudio.StandIn
         private readonly Dictionary<uint, IVsUpdateSolutionEvents> _sinks = new Dictionary<uint, IVsUpdateSolutionEvents>();
         private uint _last;
 
-        internal List<IVsUpdateSolutionEvents> Sinks { get { lock (_sinks) return _sinks.Values.ToList(); } }
+        internal List<IVsUpdateSolutionEvents> Sinks => _sinks.Values.ToList();
 
         public int AdviseUpdateSolutionEvents(IVsUpdateSolutionEvents pIVsUpdateSolutionEvents, out uint pdwCookie)
         {
-            lock (_sinks) _sinks[pdwCookie = ++_last] = pIVsUpdateSolutionEvents;
+            _sinks[pdwCookie = ++_last] = pIVsUpdateSolutionEvents;
             return 0;
         }
 
         public int UnadviseUpdateSolutionEvents(uint dwCookie)
         {
-            lock (_sinks) _sinks.Remove(dwCookie);
+            _sinks.Remove(dwCookie);
             return 0;
         }
     }
 
-    /// <summary>An Output window pane; its TextDocument's start and end points read its text.</summary>
+    /// <summary>The Output window's Debug pane; its TextDocument's start and end points read its text.</summary>
     internal sealed class OutputPaneObject
     {
         private readonly System.Text.StringBuilder _text = new System.Text.StringBuilder();
 
-        internal OutputPaneObject(string name, string guid) { Name = name; Guid = guid; }
+        public string Guid => VSConstants.OutputWindowPaneGuid.DebugPane_guid.ToString("B");
 
-        public string Name { get; }
-
-        public string Guid { get; }
-
-        public void OutputString(string Text) { lock (_text) _text.Append(Text); }
+        public void OutputString(string Text) => _text.Append(Text);
 
         public TextDocument TextDocument => Automation.As<TextDocument>(new { StartPoint = Automation.As<TextPoint>(new Point(this, false)), EndPoint = Automation.As<TextPoint>(new Point(this, true)) });
 
@@ -295,14 +229,8 @@ namespace Microsoft.VisualStudio.StandIn
 
             public EditPoint CreateEditPoint() => Automation.As<EditPoint>(this);
 
-            public string GetText(object PointOrCount)
-            {
-                string text;
-                lock (_pane._text) text = _pane._text.ToString();
-                int from = _atEnd ? text.Length : 0;
-                int to = PointOrCount is int count ? from + count : Automation.TargetOf<Point>(PointOrCount)._atEnd ? text.Length : 0;
-                return text.Substring(Math.Min(from, to), Math.Abs(to - from));
-            }
+            /// <summary>The text between this point and the other.</summary>
+            public string GetText(object PointOrCount) => _atEnd == Automation.TargetOf<Point>(PointOrCount)._atEnd ? "" : _pane._text.ToString();
         }
     }
 }

@@ -12,16 +12,12 @@ namespace Microsoft.VisualStudio.Shell
     /// <summary>The host's main ("UI") thread and the factory that switches to it.</summary>
     public static class ThreadHelper
     {
-        public static JoinableTaskContext JoinableTaskContext => VisualStudioHost.RequireCurrent().JoinableTaskContext;
-
-        public static JoinableTaskFactory JoinableTaskFactory => JoinableTaskContext.Factory;
-
-        public static bool CheckAccess() => JoinableTaskContext.IsOnMainThread;
+        public static JoinableTaskFactory JoinableTaskFactory => VisualStudioHost.RequireCurrent().JoinableTaskFactory;
 
         /// <summary>Throws RPC_E_WRONG_THREAD off the main thread, as Visual Studio does.</summary>
         public static void ThrowIfNotOnUIThread([CallerMemberName] string callerMemberName = "")
         {
-            if (!CheckAccess())
+            if (!VisualStudioHost.RequireCurrent().JoinableTaskContext.IsOnMainThread)
                 throw new COMException($"{callerMemberName} must be called on the UI thread.", unchecked((int)0x8001010E));
         }
     }

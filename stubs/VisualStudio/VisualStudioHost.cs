@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using EnvDTE;
 using EnvDTE80;
 using Microsoft.VisualStudio.LanguageServices;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -65,14 +64,11 @@ namespace Microsoft.VisualStudio.StandIn
         /// <summary>The debugger stops at the file's (1-based) line in the method with these locals, and tells the AD7 callbacks.</summary>
         public void BreakAt(string file, int line, string method, IReadOnlyDictionary<string, object> locals) => Debug.BreakAt(file, line, method, locals);
 
-        /// <summary>The program runs on: the debugger leaves break mode.</summary>
-        public void Continue() => Debug.Continue();
-
         /// <summary>What the program writes to the Debug pane of the Output window.</summary>
         public void WriteDebugOutput(string text) => _dte.DebugPane.OutputString(text);
 
         public object GetService(Type serviceType) =>
-            serviceType == typeof(SDTE) || serviceType == typeof(DTE) || serviceType == typeof(DTE2) ? Dte
+            serviceType == typeof(SDTE) ? Dte
             : serviceType == typeof(SVsSolutionBuildManager) ? Automation.As<IVsSolutionBuildManager2>(BuildManager)
             : serviceType == typeof(SVsShellDebugger) ? Automation.As<IVsDebugger>(Debug)
             : serviceType == typeof(SVsDifferenceService) ? Automation.As<IVsDifferenceService>(this)

@@ -22,7 +22,6 @@ namespace Microsoft.VisualStudio.LanguageServices
     public class VisualStudioWorkspace : Workspace
     {
         private static readonly ConcurrentDictionary<string, MetadataReference> Metadata = new ConcurrentDictionary<string, MetadataReference>(StringComparer.OrdinalIgnoreCase);
-        private readonly object _gate = new object();
 
         internal VisualStudioWorkspace(string solutionFile) : base(MefHostServices.DefaultHost, WorkspaceKind.Host)
         {
@@ -43,18 +42,15 @@ namespace Microsoft.VisualStudio.LanguageServices
         /// <summary>Takes in the source files edited, added or deleted on disk (the host does this before each build).</summary>
         public void Refresh()
         {
-            lock (_gate)
+            foreach (Project project in CurrentSolution.Projects)
             {
-                foreach (Project project in CurrentSolution.Projects)
+                var wanted = new HashSet<string>(new ProjectFile(project.FilePath).CompileFiles(), StringComparer.OrdinalIgnoreCase);
+                foreach (Document document in project.Documents)
                 {
-                    var wanted = new HashSet<string>(new ProjectFile(project.FilePath).CompileFiles(), StringComparer.OrdinalIgnoreCase);
-                    foreach (Document document in project.Documents)
-                    {
-                        if (!wanted.Remove(document.FilePath)) OnDocumentRemoved(document.Id);
-                        else if (ReadText(document.FilePath) is var disk && !document.GetTextAsync().Result.ContentEquals(disk)) OnDocumentTextChanged(document.Id, disk, PreservationMode.PreserveValue);
-                    }
-                    foreach (string path in wanted) OnDocumentAdded(DocumentFor(project.Id, path));
+                    if (!wanted.Remove(document.FilePath)) OnDocumentRemoved(document.Id);
+                    else if (ReadText(document.FilePath) is var disk && !document.GetTextAsync().Result.ContentEquals(disk)) OnDocumentTextChanged(document.Id, disk, PreservationMode.PreserveValue);
                 }
+                foreach (string path in wanted) OnDocumentAdded(DocumentFor(project.Id, path));
             }
         }
 

@@ -11,7 +11,7 @@ public sealed class RelayCommand : ICommand
 
     public RelayCommand(Action execute, Func<bool> canExecute = null)
     {
-        _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+        _execute = execute;
         _canExecute = canExecute;
     }
 

@@ -3,15 +3,12 @@ namespace GalviVo.UI.ViewModels;
 /// <summary>A file the person attached to a message.</summary>
 public sealed class AttachmentViewModel
 {
-    public AttachmentViewModel(string name, string mimeType)
+    public AttachmentViewModel(string name)
     {
         Name = name;
-        MimeType = mimeType;
     }
 
     public string Name { get; }
-    public string MimeType { get; }
-    public bool IsImage => MimeType != null && MimeType.StartsWith("image/", System.StringComparison.OrdinalIgnoreCase);
 }
 
 /// <summary>A piece of IDE context sent with a message (the open file, a selection), shown apart from the person's words.</summary>

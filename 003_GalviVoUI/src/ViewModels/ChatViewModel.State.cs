@@ -102,11 +102,7 @@ namespace GalviVo.UI.ViewModels
             {
                 return next;
             }
-            return new UsageDto(
-                next.ContextTokens ?? previous.ContextTokens,
-                next.ContextWindow ?? previous.ContextWindow,
-                next.TotalTokens ?? previous.TotalTokens,
-                next.CostUsd ?? previous.CostUsd);
+            return new UsageDto(next.ContextTokens ?? previous.ContextTokens, next.TotalTokens ?? previous.TotalTokens);
         }
 
         /// <summary>

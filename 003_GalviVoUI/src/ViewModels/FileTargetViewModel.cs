@@ -13,9 +13,9 @@ public class FileTargetViewModel : ObservableObject
     public FileTargetViewModel(string path, int line, string root, Func<string, int, Task> openFile)
     {
         // A relative path is anchored at the agent's root, so the IDE gets one absolute identity.
-        Path = string.IsNullOrWhiteSpace(path) ? path : WorkspacePath.Absolute(path, root);
+        Path = WorkspacePath.Absolute(path, root);
         Line = line;
-        DisplayPath = string.IsNullOrWhiteSpace(path) ? path : WorkspacePath.Relative(Path, root);
+        DisplayPath = WorkspacePath.Relative(Path, root);
         _openFile = openFile;
         OpenCommand = new RelayCommand(Open, () => CanOpen);
     }

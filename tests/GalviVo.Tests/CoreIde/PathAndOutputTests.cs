@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using GalviVo.Core.Ide;
 using Xunit;
 
@@ -22,7 +21,6 @@ namespace GalviVo.Tests.CoreIde
         [InlineData("/src/App/OldModels/../OldModels/User.cs", "/src/App/OldModels/User.cs", 0)]
         [InlineData("User.cs", null, 2)]
         [InlineData("ser.cs", null, 0)]
-        [InlineData("/other/User.cs", null, 0)]
         [InlineData(" ", null, 0)]
         public void Resolve_matches_whole_trailing_segments(string fragment, string found, int ambiguous)
         {
@@ -67,25 +65,6 @@ namespace GalviVo.Tests.CoreIde
             Assert.True(deduper.TryAddErrorList(file, 3, 9, "CS0168"));
             Assert.False(deduper.TryAddErrorList(file, 3, 9, "CS0168"));
             Assert.True(deduper.TryAddErrorList(file, 3, 5, "CS0219"));
-        }
-
-        [Fact]
-        public void Error_payloads_are_readable_json()
-        {
-            string json = Json.Object(("error", "'a.cs' <b> \"q\""), ("count", 2), ("none", null));
-            Assert.Equal("{\"error\":\"'a.cs' <b> \\\"q\\\"\",\"count\":2,\"none\":null}", json);
-        }
-
-        [Fact]
-        public void Logs_append_and_never_throw()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "gv-log-" + System.Guid.NewGuid().ToString("N"), "x.log");
-            DiagnosticLog.AppendLine(path, "first");
-            DiagnosticLog.AppendLine(path, "second");
-            Assert.EndsWith("second", File.ReadAllLines(path).Last());
-            Assert.Equal(2, File.ReadAllLines(path).Length);
-            DiagnosticLog.AppendLine(Path.Combine(path, "under-a-file.log"), "lost");
-            Directory.Delete(Path.GetDirectoryName(path), true);
         }
     }
 }

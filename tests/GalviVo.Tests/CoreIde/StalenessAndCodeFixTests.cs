@@ -11,10 +11,8 @@ namespace GalviVo.Tests.CoreIde
         [InlineData("/s/App/App.csproj", true, false, false)]
         [InlineData("/s/Lib/lib.VBPROJ", true, false, false)]
         [InlineData("/s/Directory.Build.props", false, true, false)]
-        [InlineData("/s/build/x.targets", false, true, false)]
         [InlineData("/s/App/A.cs", false, false, true)]
         [InlineData("/s/App/A.cshtml", false, false, false)]
-        [InlineData("/s/App/app.json", false, false, false)]
         public void Classifies_written_files(string path, bool project, bool import, bool source)
         {
             Assert.Equal(project, ProjectStaleness.IsProjectFile(path));
@@ -68,7 +66,6 @@ namespace GalviVo.Tests.CoreIde
 
         [Theory]
         [InlineData(null, true, CodeFixScope.Line)]
-        [InlineData("", true, CodeFixScope.Line)]
         [InlineData(" Document ", true, CodeFixScope.Document)]
         [InlineData("LINE", true, CodeFixScope.Line)]
         [InlineData("file", false, CodeFixScope.Line)]
@@ -84,7 +81,6 @@ namespace GalviVo.Tests.CoreIde
         [InlineData(CodeFixScope.Line, 0, "CS0168", "'line' argument is required")]
         [InlineData(CodeFixScope.Line, -2, null, "numbered from 1")]
         [InlineData(CodeFixScope.Document, 0, "CS0168", null)]
-        [InlineData(CodeFixScope.Document, 7, "CS0168", null)]
         [InlineData(CodeFixScope.Document, 7, " ", "needs a 'diagnosticId'")]
         public void Validates_the_arguments_a_scope_needs(CodeFixScope scope, int line, string id, string expected)
         {

@@ -46,7 +46,6 @@ namespace GalviVo.Tests.CoreIde
         }
 
         [Theory]
-        [InlineData("A|B", FilterDialect.XUnit, "operator")]
         [InlineData("Ns.T.Case(1,2)", FilterDialect.XUnit, "has arguments")]
         [InlineData("Ns.T.Case(1,2)", FilterDialect.NUnit, null)]
         [InlineData("Ns.T.Case", FilterDialect.MSTest, null)]

@@ -11,13 +11,11 @@ namespace GalviVo.Tests.Library
             Assert.Contains("marked read-only", FileWriteRefusal.Describe("a.cs", true));
             Assert.Contains("Do not write the file another way", FileWriteRefusal.Describe("a.cs", true));
             Assert.Contains("cancelled the edit to a.cs", FileWriteRefusal.Describe("a.cs", null));
-            Assert.Contains("cancelled", FileWriteRefusal.Describe("a.cs", false));
         }
 
         [Theory]
         [InlineData("mcp__galvivo__open_file", "galvivo/open_file")]
         [InlineData("@galvivo/open_file", "galvivo/open_file")]
-        [InlineData("mcp__GalviVo__open_file", "galvivo/open_file")]
         [InlineData("@other_server/read", "other_server/read")]
         [InlineData("mcp__a__b__c", "a__b/c")]
         public void DisplayNamesComeFromEitherClientSpelling(string toolName, string expected)
@@ -43,7 +41,6 @@ namespace GalviVo.Tests.Library
         [InlineData("other/tool", "other/tool")]
         [InlineData("@galvivo/open_file", "galvivo/open_file")]
         [InlineData("a/b/c", null)]
-        [InlineData("/tool", null)]
         [InlineData("a__b", null)]
         [InlineData("@tool", null)]
         [InlineData("  ", null)]

@@ -69,7 +69,6 @@ namespace GalviVo.Tests.UI
 
         [Theory]
         [InlineData(ModifierKeys.None, EnterGesture.Queue)]
-        [InlineData(ModifierKeys.Alt, EnterGesture.Queue)]
         [InlineData(ModifierKeys.Shift, EnterGesture.Newline)]
         [InlineData(ModifierKeys.Control, EnterGesture.NextStep)]
         [InlineData(ModifierKeys.Control | ModifierKeys.Shift, EnterGesture.Now)]

@@ -97,7 +97,7 @@ namespace GalviVo.Tests.UI
                 "text {'text':'hi'}",
                 "notice {'message':'careful','noticeLevel':'warning','details':'why'}",
                 "error {'message':'boom'}",
-                "usage {'usage':{'contextTokens':1000,'contextWindow':200000}}",
+                "usage {'usage':{'contextTokens':1000}}",
                 "toolStart {'toolCallId':'b1','title':'Bash'}",
                 "toolDone {'toolCallId':'b1','launchedInBackground':true}",
                 "toolDone {'toolCallId':'b1','launchedInBackground':true}",
@@ -115,7 +115,7 @@ namespace GalviVo.Tests.UI
             var notice = kit.At<NoticeItemViewModel>(4);
             Assert.Equal((NoticeKind.Warning, "careful\nwhy"), (notice.Kind, notice.CopyText));
             Assert.Equal(NoticeKind.Error, kit.At<NoticeItemViewModel>(5).Kind);
-            Assert.Equal(new UsageDto(1000, 200000, 5000), kit.Chat.Usage);
+            Assert.Equal(new UsageDto(1000, 5000), kit.Chat.Usage);
             Assert.Equal(ToolStatus.Cancelled, items.OfType<ToolItemViewModel>().Last().Status);
             Assert.StartsWith("Stopped. 1 background task had", ((NoticeItemViewModel)items.Last()).Message);
 
