@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
+using EnvDTE;
 using GalviVo.Ide;
 using GalviVo.Ipc;
 using GalviVo.UI;
@@ -19,7 +20,7 @@ namespace GalviVo.Examples.IdeHost
     /// </summary>
     /// <remarks>
     /// Steps: <c>tool NAME JSON</c> (prints the tool's result), <c>events FILE.jsonl</c> (delivers
-    /// agent events to the chat and prints the transcript), <c>break FILE LINE METHOD LOCALS-JSON</c>
+    /// agent events to the chat and prints the transcript, with what each edit card opened), <c>break FILE LINE METHOD LOCALS-JSON</c>
     /// (the debugger stops there), <c>debug-output TEXT</c> (written to the Debug pane).
     /// </remarks>
     public static class Program
@@ -80,8 +81,16 @@ namespace GalviVo.Examples.IdeHost
                 Console.WriteLine($"[{item.GetType().Name.Replace("ItemViewModel", string.Empty)}] {item.CopyText}");
                 if (item is EditItemViewModel edit)
                 {
+                    Comparison before = host.LastComparison;
                     edit.OpenDiffCommand.Execute(null);
                     var shown = host.LastComparison;
+                    if (ReferenceEquals(shown, before))
+                    {
+                        // No old side could be rebuilt, so the start opened the file at the edit instead.
+                        Document document = host.Dte.ActiveDocument;
+                        Console.WriteLine(document == null ? "  nothing opened" : $"  file opened: {document.FullName}:{((TextSelection)document.Selection).CurrentLine}");
+                        continue;
+                    }
                     Console.WriteLine($"  diff opened: {shown}");
                     // The lines where the rebuilt old side differs from the file as it is now.
                     string[] left = File.ReadAllLines(shown.LeftFile), right = File.ReadAllLines(shown.RightFile);

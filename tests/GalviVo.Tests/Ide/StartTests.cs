@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using EnvDTE;
 using GalviVo.Ipc;
 using GalviVo.UI.ViewModels;
 using Xunit;
@@ -10,7 +11,7 @@ namespace GalviVo.Tests.Ide
     public class StartTests
     {
         [Fact]
-        public void AnEditEventOpensTheDiffWithTheOldSideRebuilt()
+        public void AnEditEventOpensTheDiffWithTheOldSideRebuiltOrElseTheFileAtTheEdit()
         {
             using var sample = new SampleHost();
             sample.Deliver(new AgentEventDto
@@ -28,6 +29,13 @@ namespace GalviVo.Tests.Ide
             string oldSide = File.ReadAllText(shown.LeftFile);
             Assert.Contains("=> \"a polygon\";", oldSide);
             Assert.DoesNotContain("\"a shape\"", oldSide);
+
+            // No old side can be rebuilt when the new text is not in the file: the file opens at the edit's line.
+            sample.Deliver(new AgentEventDto { Type = "edit", ToolCallId = "e2", Path = "Sample.Lib/Shapes.cs", OldText = "a", NewText = "not in the file", EditLine = 30 });
+            sample.Start.Chat.Items.OfType<EditItemViewModel>().Last().OpenDiffCommand.Execute(null);
+            Document editor = sample.Host.Dte.ActiveDocument;
+            Assert.Same(shown, sample.Host.LastComparison);
+            Assert.Equal((sample.PathOf("Sample.Lib/Shapes.cs"), 30), (editor.FullName, ((TextSelection)editor.Selection).CurrentLine));
         }
     }
 }
