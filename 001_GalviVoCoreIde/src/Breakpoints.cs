@@ -71,7 +71,7 @@ namespace GalviVo.Core.Ide
         public static BreakpointBatch Prepare(IReadOnlyList<BreakpointSpec> specs, string root, bool allowExpressions)
         {
             if (specs == null || specs.Count == 0)
-                return Refused("pass at least one breakpoint: an object with 'file' and 'line'.");
+                return Refused("pass at least one breakpoint in 'breakpoints': an object with 'file' and 'line'.");
 
             var prepared = new List<BreakpointSpec>(specs.Count);
             var notes = new List<string>();

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -7,9 +6,6 @@ namespace GalviVo.Core.Ide
     /// <summary>The tools an IDE offers the agent, called by name with JSON arguments.</summary>
     public interface IToolCatalog
     {
-        /// <summary>The names <see cref="CallAsync"/> answers to.</summary>
-        IReadOnlyList<string> ToolNames { get; }
-
         /// <summary>Runs one tool; an unknown name or bad arguments come back as an error result.</summary>
         Task<ToolResult> CallAsync(string toolName, string argumentsJson, CancellationToken cancellationToken);
     }

@@ -30,31 +30,24 @@ namespace GalviVo.Core.Ide
     /// <summary>One test project of the solution, as <see cref="TestProjects.Classify"/> found it.</summary>
     public sealed record TestProject(string ProjectFile, TestProjectKind Kind, FilterDialect Dialect);
 
-    /// <summary>Which tests run_tests runs: names (parts of fully qualified test names, any of them) and a category; empty runs all.</summary>
+    /// <summary>Which tests run_tests runs: names (parts of fully qualified test names, any of them); empty runs all.</summary>
     public sealed class TestFilterSpec
     {
-        public static readonly TestFilterSpec Empty = new TestFilterSpec(Array.Empty<string>(), null);
+        public static readonly TestFilterSpec Empty = new TestFilterSpec(Array.Empty<string>());
 
-        public TestFilterSpec(IReadOnlyList<string> names, string category)
+        public TestFilterSpec(IReadOnlyList<string> names)
         {
             Names = names ?? Array.Empty<string>();
-            Category = string.IsNullOrWhiteSpace(category) ? null : category.Trim();
         }
 
         public IReadOnlyList<string> Names { get; }
 
-        public string Category { get; }
+        public bool IsEmpty => Names.Count == 0;
 
-        public bool IsEmpty => Names.Count == 0 && Category == null;
-
-        /// <summary>"name~A or name~B, category Slow", or "(none)".</summary>
+        /// <summary>"name~A or name~B", or "(none)".</summary>
         public string Describe()
         {
-            if (IsEmpty) return "(none)";
-            var parts = new List<string>();
-            if (Names.Count > 0) parts.Add(string.Join(" or ", Names.Select(n => "name~" + n)));
-            if (Category != null) parts.Add("category " + Category);
-            return string.Join(", ", parts);
+            return IsEmpty ? "(none)" : string.Join(" or ", Names.Select(n => "name~" + n));
         }
     }
 
@@ -131,27 +124,23 @@ namespace GalviVo.Core.Ide
         public static string RefuseFilterValue(TestFilterSpec spec, FilterDialect dialect)
         {
             if (spec == null || spec.IsEmpty) return null;
-            foreach (string value in spec.Names.Concat(spec.Category == null ? Array.Empty<string>() : new[] { spec.Category }))
+            foreach (string value in spec.Names)
             {
                 int op = value.IndexOfAny(Operators);
                 if (op >= 0)
-                    return $"the filter value '{value}' contains '{value[op]}', which the test filter reads as an operator. Pass plain test names (several are run as any of them) and 'category' for a category.";
+                    return $"the filter value '{value}' contains '{value[op]}', which the test filter reads as an operator. Pass plain test names (several are run as any of them).";
                 // Only NUnit puts a test case's arguments into its fully qualified name.
-                if (dialect != FilterDialect.NUnit && value.IndexOfAny(new[] { '(', ')' }) >= 0 && spec.Names.Contains(value))
+                if (dialect != FilterDialect.NUnit && value.IndexOfAny(new[] { '(', ')' }) >= 0)
                     return $"the filter value '{value}' has arguments, but {dialect} test names do not carry them, so it would match nothing. Pass the test method's name to run all its cases.";
             }
             return null;
         }
 
         /// <summary>The VSTest filter expression for the spec, or null when it is empty.</summary>
-        public static string FilterExpression(TestFilterSpec spec, FilterDialect dialect)
+        public static string FilterExpression(TestFilterSpec spec)
         {
             if (spec == null || spec.IsEmpty) return null;
-            string names = string.Join("|", spec.Names.Select(n => "FullyQualifiedName~" + Regex.Replace(n, @"[()]", @"\$0")));
-            // xunit has traits, where the others have a category property.
-            string category = spec.Category == null ? null : (dialect == FilterDialect.XUnit ? "Category=" : "TestCategory=") + spec.Category;
-            if (category == null) return names;
-            return names.Length == 0 ? category : (spec.Names.Count > 1 ? "(" + names + ")" : names) + "&" + category;
+            return string.Join("|", spec.Names.Select(n => "FullyQualifiedName~" + Regex.Replace(n, @"[()]", @"\$0")));
         }
 
         /// <summary>One argument quoted for a Windows-style command line.</summary>

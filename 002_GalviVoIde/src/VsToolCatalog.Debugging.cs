@@ -53,15 +53,14 @@ namespace GalviVo.Ide
         }
 
         /// <summary>
-        /// set_breakpoint's specs: a list under 'breakpoints', or one breakpoint's fields at the top.
+        /// set_breakpoint's specs: the list under 'breakpoints'.
         /// Missing fields stay empty for <see cref="Breakpoints.Prepare"/> to refuse.
         /// </summary>
         private static List<BreakpointSpec> ReadBreakpointSpecs(string argumentsJson)
         {
-            if (string.IsNullOrWhiteSpace(argumentsJson)) return new List<BreakpointSpec>();
             var items = TryReadArgument(argumentsJson, "breakpoints", out var list) && list.ValueKind == JsonValueKind.Array
                 ? list.EnumerateArray().Select(item => item.ValueKind == JsonValueKind.Object ? item.GetRawText() : null).ToList()
-                : new List<string> { argumentsJson };
+                : new List<string>();
             return items.Select(raw => raw == null ? null : new BreakpointSpec
             {
                 File = ReadOptionalString(raw, "file"),

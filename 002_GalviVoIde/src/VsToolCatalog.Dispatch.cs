@@ -56,8 +56,6 @@ namespace GalviVo.Ide
             };
         }
 
-        public IReadOnlyList<string> ToolNames => _tools.Keys.ToList();
-
         public async Task<ToolResult> CallAsync(string toolName, string argumentsJson, CancellationToken cancellationToken)
         {
             if (toolName == null || !_tools.TryGetValue(toolName, out var tool))

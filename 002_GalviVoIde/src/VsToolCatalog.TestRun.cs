@@ -25,13 +25,13 @@ namespace GalviVo.Ide
         /// <summary>Each run writes its results in its own folder here, beside the logs and outside the solution.</summary>
         private static string TestResultsRoot => Path.Combine(Path.GetDirectoryName(ToolErrorLog.Directory), "TestResults");
 
-        /// <summary>run_tests' 'filter' (a test name or a list of them, matched as part of the fully qualified name) and 'category'.</summary>
+        /// <summary>run_tests' 'filter': a test name or a list of them, matched as part of the fully qualified name.</summary>
         private static (TestFilterSpec Spec, string Failure) ReadFilterSpec(string argumentsJson)
         {
             try
             {
                 var names = ReadStringArray(argumentsJson, "filter") ?? new List<string>();
-                return (new TestFilterSpec(names, ReadOptionalString(argumentsJson, "category")), null);
+                return (new TestFilterSpec(names), null);
             }
             catch (JsonException ex)
             {
@@ -113,7 +113,7 @@ namespace GalviVo.Ide
             {
                 string name = Path.GetFileNameWithoutExtension(test.ProjectFile);
                 string trx = Path.Combine(runFolder, name + ".trx");
-                string filter = TestRunCommands.FilterExpression(filterSpec, test.Dialect);
+                string filter = TestRunCommands.FilterExpression(filterSpec);
                 string exe = "dotnet", args;
                 if (test.Kind == TestProjectKind.LegacyDotNetFramework)
                 {
@@ -125,19 +125,19 @@ namespace GalviVo.Ide
                         continue;
                     }
                     exe = vsTestConsole;
-                    args = Quote(assembly) + " /logger:" + Quote("trx;LogFileName=" + trx) + " /ResultsDirectory:" + Quote(runFolder)
-                        + (filter == null ? string.Empty : " /TestCaseFilter:" + Quote(filter))
-                        + (runSettings.Path == null ? string.Empty : " /Settings:" + Quote(runSettings.Path));
+                    args = TestRunCommands.Quote(assembly) + " /logger:" + TestRunCommands.Quote("trx;LogFileName=" + trx) + " /ResultsDirectory:" + TestRunCommands.Quote(runFolder)
+                        + (filter == null ? string.Empty : " /TestCaseFilter:" + TestRunCommands.Quote(filter))
+                        + (runSettings.Path == null ? string.Empty : " /Settings:" + TestRunCommands.Quote(runSettings.Path));
                 }
                 else
                 {
                     // A Microsoft Testing Platform project is its own runner: it is run with the platform's options.
                     args = (test.Kind == TestProjectKind.McpTestSdk
-                            ? "run --project " + Quote(test.ProjectFile) + " -c " + Quote(configuration) + " -- --report-trx --report-trx-filename " + Quote(name + ".trx")
-                            : "test " + Quote(test.ProjectFile) + " -c " + Quote(configuration) + " --logger " + Quote("trx;LogFileName=" + name + ".trx"))
-                        + " --results-directory " + Quote(runFolder)
-                        + (filter == null ? string.Empty : " --filter " + Quote(filter))
-                        + (runSettings.Path == null ? string.Empty : " --settings " + Quote(runSettings.Path));
+                            ? "run --project " + TestRunCommands.Quote(test.ProjectFile) + " -c " + TestRunCommands.Quote(configuration) + " -- --report-trx --report-trx-filename " + TestRunCommands.Quote(name + ".trx")
+                            : "test " + TestRunCommands.Quote(test.ProjectFile) + " -c " + TestRunCommands.Quote(configuration) + " --logger " + TestRunCommands.Quote("trx;LogFileName=" + name + ".trx"))
+                        + " --results-directory " + TestRunCommands.Quote(runFolder)
+                        + (filter == null ? string.Empty : " --filter " + TestRunCommands.Quote(filter))
+                        + (runSettings.Path == null ? string.Empty : " --settings " + TestRunCommands.Quote(runSettings.Path));
                 }
 
                 TestRunDebugLog.Write($"run_tests: {exe} {args}");
@@ -177,8 +177,6 @@ namespace GalviVo.Ide
             // Failing tests are a result; only a run in which no project reported anything is an error.
             return new ToolResult(trxFiles.Count == 0, JsonSerializer.Serialize(payload, JsonOptions));
         }
-
-        private static string Quote(string argument) => TestRunCommands.Quote(argument);
 
         /// <summary>Runs a command to its end (killed on cancellation) and returns its exit code and its output.</summary>
         private static async Task<(int ExitCode, string Output)> RunProcessAsync(string exe, string args, string workingDirectory, CancellationToken cancellationToken)

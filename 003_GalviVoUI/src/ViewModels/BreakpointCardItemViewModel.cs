@@ -54,7 +54,6 @@ public sealed class BreakpointRowViewModel : FileTargetViewModel
     public string Reason { get; }
     public string Status { get; }
     public string Error { get; }
-    public bool HasError => !string.IsNullOrEmpty(Error);
     public bool SetByAgent { get; }
 
     /// <summary>Whether this conversation set it; <c>null</c> when the payload does not say.</summary>

@@ -143,31 +143,11 @@ namespace GalviVo.UI.ViewModels
             }
         }
 
-        /// <summary>Takes the session's MCP servers; a server that newly stands neither connected nor
-        /// pending gets a warning, once per change.</summary>
-        private void ApplyMcpRoster(McpRosterDto roster)
-        {
-            bool Down(string status) => !string.Equals(status, "connected", StringComparison.OrdinalIgnoreCase) && !string.Equals(status, "pending", StringComparison.OrdinalIgnoreCase);
-            foreach (var server in roster.Servers ?? Array.Empty<McpServerStatusDto>())
-            {
-                var before = _mcpRoster?.Servers?.FirstOrDefault(s => string.Equals(s.Name, server.Name, StringComparison.Ordinal));
-                if (Down(server.Status) && (before == null || !string.Equals(before.Status, server.Status, StringComparison.OrdinalIgnoreCase)))
-                {
-                    Items.Add(new NoticeItemViewModel($"MCP server '{server.Name}' is {server.Status ?? "unavailable"} — its tools are not available to the agent.", NoticeKind.Warning));
-                }
-            }
-            McpRoster = roster;
-        }
+        /// <summary>Takes the session's MCP servers.</summary>
+        private void ApplyMcpRoster(McpRosterDto roster) => McpRoster = roster;
 
-        /// <summary>Takes the bridge's state; losing the bridge is said once in the transcript.</summary>
-        private void ApplyMcpBridge(McpBridgeDto bridge)
-        {
-            if (_mcpBridge != null && _mcpBridge.Connected && !bridge.Connected)
-            {
-                Items.Add(new NoticeItemViewModel("The agent lost its connection to GalviVo's IDE tools.", NoticeKind.Warning));
-            }
-            McpBridge = bridge;
-        }
+        /// <summary>Takes the bridge's state.</summary>
+        private void ApplyMcpBridge(McpBridgeDto bridge) => McpBridge = bridge;
 
         private static NoticeKind NoticeKindFor(string level)
         {

@@ -51,17 +51,16 @@ namespace GalviVo.Tests.CoreIde
         [InlineData("Ns.T.Case", FilterDialect.MSTest, null)]
         public void RefuseFilterValue_refuses_what_the_dialect_cannot_take(string name, FilterDialect dialect, string expected)
         {
-            string message = TestRunCommands.RefuseFilterValue(new TestFilterSpec(new[] { name }, null), dialect);
+            string message = TestRunCommands.RefuseFilterValue(new TestFilterSpec(new[] { name }), dialect);
             if (expected == null) Assert.Null(message); else Assert.Contains(expected, message);
         }
 
         [Fact]
-        public void FilterExpression_joins_names_and_the_dialects_category()
+        public void FilterExpression_joins_names_and_escapes_arguments()
         {
-            var spec = new TestFilterSpec(new[] { "A", "B(1)" }, "Slow");
-            Assert.Equal(@"(FullyQualifiedName~A|FullyQualifiedName~B\(1\))&TestCategory=Slow", TestRunCommands.FilterExpression(spec, FilterDialect.NUnit));
-            Assert.Equal("Category=Slow", TestRunCommands.FilterExpression(new TestFilterSpec(new string[0], "Slow"), FilterDialect.XUnit));
-            Assert.Null(TestRunCommands.FilterExpression(TestFilterSpec.Empty, FilterDialect.XUnit));
+            var spec = new TestFilterSpec(new[] { "A", "B(1)" });
+            Assert.Equal(@"FullyQualifiedName~A|FullyQualifiedName~B\(1\)", TestRunCommands.FilterExpression(spec));
+            Assert.Null(TestRunCommands.FilterExpression(TestFilterSpec.Empty));
         }
     }
 }

@@ -81,7 +81,7 @@ namespace GalviVo.Tests.Ide
         [Theory]
         [InlineData("set_breakpoint", "{\"file\":", "not valid JSON")]
         [InlineData("list_breakpoints", "[1]", "not valid JSON")]
-        [InlineData("set_breakpoint", "{\"line\":3}", "has no 'file'")]
+        [InlineData("set_breakpoint", "{\"breakpoints\":[{\"line\":3}]}", "has no 'file'")]
         [InlineData("open_file", "{}", "missing required 'file'")]
         [InlineData("evaluate_expressions", "{}", "at least one expression")]
         [InlineData("evaluate_expressions", "{\"expressions\":[\"radius\"]}", "not stopped")]

@@ -36,7 +36,7 @@ namespace GalviVo.Tests.UI
             var card = Assert.Single(kit.Chat.Items.OfType<BreakpointCardItemViewModel>());
             Assert.Equal(("set", false, "b.cs is short"), (card.Action, card.IsFailed, card.Notes.Single()));
             var (set, refused) = (card.Rows[0], card.Rows[1]);
-            Assert.Equal(("a.cs", 4, "x > 1", true, true, false), (set.DisplayPath, set.Line, set.Condition, set.SetByAgent, refused.HasError, refused.SetByAgent));
+            Assert.Equal(("a.cs", 4, "x > 1", true, "no code", false), (set.DisplayPath, set.Line, set.Condition, set.SetByAgent, refused.Error, refused.SetByAgent));
             set.OpenCommand.Execute(null);
             Assert.Equal("file /w/a.cs 4", kit.Opened.Single());
         }

@@ -109,12 +109,10 @@ namespace GalviVo.Tests.UI
             var items = kit.Chat.Items;
             var connected = kit.At<NoticeItemViewModel>(0);
             Assert.Equal((NoticeKind.Info, true), (connected.Kind, connected.IsSessionSetup));
-            Assert.Contains("'db' is failed", kit.At<NoticeItemViewModel>(1).Message); // said once
-            Assert.Contains("lost its connection", kit.At<NoticeItemViewModel>(2).Message);
             Assert.Equal((false, 1), (kit.Chat.McpBridge.Connected, kit.Chat.McpRoster.Servers.Count));
-            var notice = kit.At<NoticeItemViewModel>(4);
+            var notice = kit.At<NoticeItemViewModel>(2);
             Assert.Equal((NoticeKind.Warning, "careful\nwhy"), (notice.Kind, notice.CopyText));
-            Assert.Equal(NoticeKind.Error, kit.At<NoticeItemViewModel>(5).Kind);
+            Assert.Equal(NoticeKind.Error, kit.At<NoticeItemViewModel>(3).Kind);
             Assert.Equal(new UsageDto(1000, 5000), kit.Chat.Usage);
             Assert.Equal(ToolStatus.Cancelled, items.OfType<ToolItemViewModel>().Last().Status);
             Assert.StartsWith("Stopped. 1 background task had", ((NoticeItemViewModel)items.Last()).Message);
