@@ -26,7 +26,7 @@ namespace GalviVo.Tests.CoreIde
         [InlineData("@src/Missing.cs", 3, null, null, null, "file not found")]
         [InlineData("@src/A.cs", 3, "x > 1", null, null, "has a condition")]
         [InlineData("@src/A.cs", 3, null, null, "x is {x}", "printMessage with")]
-        public void Prepare_refuses_the_whole_batch(string file, int line, string condition, int? hitCount, string message, string expected)
+        public void PrepareRefusesTheWholeBatch(string file, int line, string condition, int? hitCount, string message, string expected)
         {
             var specs = file == null ? new BreakpointSpec[0] : new[]
             {
@@ -39,7 +39,7 @@ namespace GalviVo.Tests.CoreIde
         }
 
         [Fact]
-        public void Prepare_canonicalises_against_the_root_and_merges_repeats()
+        public void PrepareCanonicalisesAgainstTheRootAndMergesRepeats()
         {
             var batch = Breakpoints.Prepare(new[]
             {
@@ -62,7 +62,7 @@ namespace GalviVo.Tests.CoreIde
         }
 
         [Fact]
-        public void Tags_mark_the_agent_and_its_conversation()
+        public void TagsMarkTheAgentAndItsConversation()
         {
             string tag = Breakpoints.Tag("conv-1");
             Assert.True(Breakpoints.IsAgentTag(tag));
@@ -85,13 +85,13 @@ namespace GalviVo.Tests.CoreIde
         [InlineData(false, false, ExistingBreakpointAction.Place)]
         [InlineData(true, true, ExistingBreakpointAction.Replace)]
         [InlineData(true, false, ExistingBreakpointAction.Refuse)]
-        public void Decide_replaces_only_the_agents_own(bool exists, bool mine, ExistingBreakpointAction expected)
+        public void DecideReplacesOnlyTheAgentsOwn(bool exists, bool mine, ExistingBreakpointAction expected)
         {
             Assert.Equal(expected, Breakpoints.Decide(exists, mine));
         }
 
         [Fact]
-        public void KeyComparer_matches_one_file_however_spelled()
+        public void KeyComparerMatchesOneFileHoweverSpelled()
         {
             string file = Path.Combine(_root, "src", "A.cs");
             Assert.True(Breakpoints.KeyComparer.Equals(file, Path.Combine(_root, "SRC", "x", "..", "a.cs")));

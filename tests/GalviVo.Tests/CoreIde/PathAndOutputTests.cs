@@ -22,7 +22,7 @@ namespace GalviVo.Tests.CoreIde
         [InlineData("User.cs", null, 2)]
         [InlineData("ser.cs", null, 0)]
         [InlineData(" ", null, 0)]
-        public void Resolve_matches_whole_trailing_segments(string fragment, string found, int ambiguous)
+        public void ResolveMatchesWholeTrailingSegments(string fragment, string found, int ambiguous)
         {
             var result = PathResolver.Resolve(fragment, Files);
             Assert.Equal(found, result.Path);
@@ -31,7 +31,7 @@ namespace GalviVo.Tests.CoreIde
         }
 
         [Fact]
-        public void Output_tail_filters_and_keeps_the_last_lines()
+        public void OutputTailFiltersAndKeepsTheLastLines()
         {
             string text = "Loaded a.dll\nWARN one\nfine\nwarn two\n";
             Assert.Equal(new[] { "WARN one", "warn two" }, OutputTail.LinesContaining(text, "warn"));
@@ -49,14 +49,14 @@ namespace GalviVo.Tests.CoreIde
         [InlineData("aaa\nbbb\nccc", 5, "ccc", true)]
         [InlineData("aaa\nbbb\nccc", 7, "bbb\nccc", true)]
         [InlineData("aaaaaaaaaa", 4, "aaaa", true)]
-        public void Keep_keeps_whole_lines_from_the_end(string text, int max, string expected, bool trimmed)
+        public void KeepKeepsWholeLinesFromTheEnd(string text, int max, string expected, bool trimmed)
         {
             Assert.Equal(expected, OutputTail.Keep(text, max, out bool wasTrimmed));
             Assert.Equal(trimmed, wasTrimmed);
         }
 
         [Fact]
-        public void Deduper_counts_an_entry_from_roslyn_and_the_error_list_once()
+        public void DeduperCountsAnEntryFromRoslynAndTheErrorListOnce()
         {
             var deduper = new DiagnosticDeduper();
             string file = Path.Combine(Path.GetTempPath(), "p", "A.cs");

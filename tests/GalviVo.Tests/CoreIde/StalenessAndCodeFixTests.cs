@@ -13,7 +13,7 @@ namespace GalviVo.Tests.CoreIde
         [InlineData("/s/Directory.Build.props", false, true, false)]
         [InlineData("/s/App/A.cs", false, false, true)]
         [InlineData("/s/App/A.cshtml", false, false, false)]
-        public void Classifies_written_files(string path, bool project, bool import, bool source)
+        public void ClassifiesWrittenFiles(string path, bool project, bool import, bool source)
         {
             Assert.Equal(project, ProjectStaleness.IsProjectFile(path));
             Assert.Equal(import, ProjectStaleness.IsImportFile(path));
@@ -26,7 +26,7 @@ namespace GalviVo.Tests.CoreIde
         [InlineData("<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><EnableDefaultCompileItems> False </EnableDefaultCompileItems></PropertyGroup></Project>", ProjectStyle.Legacy)]
         [InlineData("<Project ToolsVersion=\"15.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\"><ItemGroup><Compile Include=\"A.cs\" /></ItemGroup></Project>", ProjectStyle.Legacy)]
         [InlineData("<Project", null)]
-        public void Reads_a_projects_style(string xml, ProjectStyle? expected)
+        public void ReadsAProjectsStyle(string xml, ProjectStyle? expected)
         {
             string file = Path.Combine(Path.GetTempPath(), "gv-style-" + Guid.NewGuid().ToString("N") + ".csproj");
             File.WriteAllText(file, xml);
@@ -36,7 +36,7 @@ namespace GalviVo.Tests.CoreIde
         }
 
         [Fact]
-        public void Notes_say_what_is_stale_and_what_brings_it_in()
+        public void NotesSayWhatIsStaleAndWhatBringsItIn()
         {
             var notes = ProjectStaleness.Describe(
                 new[]
@@ -69,7 +69,7 @@ namespace GalviVo.Tests.CoreIde
         [InlineData(" Document ", true, CodeFixScope.Document)]
         [InlineData("LINE", true, CodeFixScope.Line)]
         [InlineData("file", false, CodeFixScope.Line)]
-        public void Parses_the_scope(string text, bool ok, CodeFixScope expected)
+        public void ParsesTheScope(string text, bool ok, CodeFixScope expected)
         {
             Assert.Equal(ok, CodeFixScopes.TryParse(text, out var scope, out var error));
             Assert.Equal(expected, scope);
@@ -82,7 +82,7 @@ namespace GalviVo.Tests.CoreIde
         [InlineData(CodeFixScope.Line, -2, null, "numbered from 1")]
         [InlineData(CodeFixScope.Document, 0, "CS0168", null)]
         [InlineData(CodeFixScope.Document, 7, " ", "needs a 'diagnosticId'")]
-        public void Validates_the_arguments_a_scope_needs(CodeFixScope scope, int line, string id, string expected)
+        public void ValidatesTheArgumentsAScopeNeeds(CodeFixScope scope, int line, string id, string expected)
         {
             string error = CodeFixScopes.Validate(scope, line, id);
             if (expected == null) Assert.Null(error);

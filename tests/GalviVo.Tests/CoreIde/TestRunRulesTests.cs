@@ -24,7 +24,7 @@ namespace GalviVo.Tests.CoreIde
         }
 
         [Fact]
-        public void Classify_reads_kind_and_dialect_from_the_project_file()
+        public void ClassifyReadsKindAndDialectFromTheProjectFile()
         {
             var paths = new[]
             {
@@ -49,14 +49,14 @@ namespace GalviVo.Tests.CoreIde
         [InlineData("Ns.T.Case(1,2)", FilterDialect.XUnit, "has arguments")]
         [InlineData("Ns.T.Case(1,2)", FilterDialect.NUnit, null)]
         [InlineData("Ns.T.Case", FilterDialect.MSTest, null)]
-        public void RefuseFilterValue_refuses_what_the_dialect_cannot_take(string name, FilterDialect dialect, string expected)
+        public void RefuseFilterValueRefusesWhatTheDialectCannotTake(string name, FilterDialect dialect, string expected)
         {
             string message = TestRunCommands.RefuseFilterValue(new TestFilterSpec(new[] { name }), dialect);
             if (expected == null) Assert.Null(message); else Assert.Contains(expected, message);
         }
 
         [Fact]
-        public void FilterExpression_joins_names_and_escapes_arguments()
+        public void FilterExpressionJoinsNamesAndEscapesArguments()
         {
             var spec = new TestFilterSpec(new[] { "A", "B(1)" });
             Assert.Equal(@"FullyQualifiedName~A|FullyQualifiedName~B\(1\)", TestRunCommands.FilterExpression(spec));

@@ -8,7 +8,7 @@ namespace GalviVo.Tests.Ide
     public class BuildToolTests
     {
         [Fact]
-        public void Build_solution_reports_an_added_error_and_a_stale_source()
+        public void BuildSolutionReportsAnAddedErrorAndAStaleSource()
         {
             using var sample = new SampleHost();
             // A source the agent wrote beside the projects, which no project compiles: the chat's
@@ -34,7 +34,7 @@ namespace GalviVo.Tests.Ide
         }
 
         [Fact]
-        public void Build_solution_refuses_bad_arguments()
+        public void BuildSolutionRefusesBadArguments()
         {
             using var sample = new SampleHost();
             Assert.Contains("arguments were not valid JSON", sample.Call("build_solution", "[").Text);

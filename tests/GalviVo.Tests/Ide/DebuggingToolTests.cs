@@ -22,7 +22,7 @@ namespace GalviVo.Tests.Ide
         }
 
         [Fact]
-        public void OpenFile_opens_the_file_at_the_line()
+        public void OpenFileOpensTheFileAtTheLine()
         {
             using var sample = new SampleHost();
             var opened = Ok(sample.Call("open_file", "{\"file\":\"Sample.Lib/Shapes.cs\",\"line\":5}"));
@@ -31,7 +31,7 @@ namespace GalviVo.Tests.Ide
         }
 
         [Fact]
-        public void Breakpoints_are_set_listed_and_cleared_leaving_the_users_own()
+        public void BreakpointsAreSetListedAndClearedLeavingTheUsersOwn()
         {
             using var sample = new SampleHost();
             string shapes = Path.Combine(sample.Root, "Sample.Lib", "Shapes.cs");
@@ -49,7 +49,7 @@ namespace GalviVo.Tests.Ide
         }
 
         [Fact]
-        public void GetDebugOutput_returns_the_last_matching_lines()
+        public void GetDebugOutputReturnsTheLastMatchingLines()
         {
             using var sample = new SampleHost();
             sample.Host.WriteDebugOutput("start\nneedle 1\nother\nneedle 2\n");
@@ -59,7 +59,7 @@ namespace GalviVo.Tests.Ide
         }
 
         [Fact]
-        public void Expressions_are_evaluated_in_the_stopped_frame_and_code_runs_only_when_executed()
+        public void ExpressionsAreEvaluatedInTheStoppedFrameAndCodeRunsOnlyWhenExecuted()
         {
             using var sample = new SampleHost();
             sample.Host.BreakAt(Path.Combine(sample.Root, "Sample.Lib", "Shapes.cs"), 30, "Sample.Lib.Circle.Area",
@@ -89,7 +89,7 @@ namespace GalviVo.Tests.Ide
         [InlineData("clear_breakpoints", "{\"scope\":\"mine\"}", "unknown scope 'mine'")]
         [InlineData("run_tests", "{\"filter\":\"A|B\"}", "reads as an operator")]
         [InlineData("run_tests", "{\"filter\":3}", "not valid JSON")]
-        public void Tools_refuse_bad_arguments_and_a_running_debugger(string tool, string arguments, string expected)
+        public void ToolsRefuseBadArgumentsAndARunningDebugger(string tool, string arguments, string expected)
         {
             using var sample = new SampleHost();
             var result = sample.Call(tool, arguments);
@@ -100,7 +100,7 @@ namespace GalviVo.Tests.Ide
         [Theory]
         [InlineData("run_tests", "{}", "no solution is open")]
         [InlineData("open_file", "{\"file\":\"Shapes.cs\"}", "there is no working directory or solution")]
-        public void Without_a_solution_paths_and_test_runs_are_refused(string tool, string arguments, string expected)
+        public void WithoutASolutionPathsAndTestRunsAreRefused(string tool, string arguments, string expected)
         {
             using var sample = new SampleHost();
             var catalog = new VsToolCatalog(Automation.As<DTE2>(new { Solution = (Solution)null }), null, new Microsoft.CodeAnalysis.CodeFixes.CodeFixProvider[0], new FileWriteJournal(), "c");

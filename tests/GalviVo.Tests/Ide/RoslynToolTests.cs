@@ -12,7 +12,7 @@ namespace GalviVo.Tests.Ide
             array.EnumerateArray().Select(e => e.GetProperty(property).GetString()).ToArray();
 
         [Fact]
-        public void Get_diagnostics_reports_the_unused_variable_and_notes_an_unmatched_file()
+        public void GetDiagnosticsReportsTheUnusedVariableAndNotesAnUnmatchedFile()
         {
             using var sample = new SampleHost();
             var payload = sample.CallJson("get_diagnostics", "{}", out bool isError);
@@ -28,7 +28,7 @@ namespace GalviVo.Tests.Ide
         }
 
         [Fact]
-        public void Find_symbol_references_and_implementations_of_the_sample()
+        public void FindSymbolReferencesAndImplementationsOfTheSample()
         {
             using var sample = new SampleHost();
             var symbol = sample.CallJson("find_symbol", "{\"symbol\":\"IShape\"}", out _).GetProperty("matches")[0];
@@ -52,7 +52,7 @@ namespace GalviVo.Tests.Ide
         }
 
         [Fact]
-        public void Rename_symbol_rewrites_the_files_on_disk()
+        public void RenameSymbolRewritesTheFilesOnDisk()
         {
             using var sample = new SampleHost();
             var result = sample.Call("rename_symbol", "{\"symbol\":\"Geometry.Total\",\"newName\":\"Sum\"}");
@@ -62,7 +62,7 @@ namespace GalviVo.Tests.Ide
         }
 
         [Fact]
-        public void Apply_code_fix_removes_the_unused_variable()
+        public void ApplyCodeFixRemovesTheUnusedVariable()
         {
             using var sample = new SampleHost();
             var result = sample.Call("apply_code_fix", "{\"file\":\"Sample.Lib/Shapes.cs\",\"line\":29,\"diagnosticId\":\"CS0168\",\"fixTitle\":\"Remove unused variable\"}");
@@ -71,7 +71,7 @@ namespace GalviVo.Tests.Ide
         }
 
         [Fact]
-        public void Refuses_bad_arguments_with_a_reason()
+        public void RefusesBadArgumentsWithAReason()
         {
             using var sample = new SampleHost();
             // A second Shapes.cs makes the bare file name ambiguous.

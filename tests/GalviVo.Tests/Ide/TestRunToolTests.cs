@@ -9,7 +9,7 @@ namespace GalviVo.Tests.Ide
     public class TestRunToolTests
     {
         [Fact]
-        public void RunTests_runs_the_sample_and_then_a_filtered_subset()
+        public void RunTestsRunsTheSampleAndThenAFilteredSubset()
         {
             using var sample = new SampleHost();
             var result = sample.Call("run_tests", "{}");

@@ -22,14 +22,14 @@ namespace GalviVo.Tests.UI
         public ChatTestKit(bool withOpenFileAtDiff = true)
         {
             Chat = new ChatViewModel(Journal, "/w",
-                (p, o, n, l) => Record($"diff {p} {o}>{n} {l}"),
-                (p, l) => Record($"file {p} {l}"),
-                withOpenFileAtDiff ? (p, o, n, l) => Record($"at {p} {o}>{n} {l}") : null);
+                (p, o, n, l) => RecordAsync($"diff {p} {o}>{n} {l}"),
+                (p, l) => RecordAsync($"file {p} {l}"),
+                withOpenFileAtDiff ? (p, o, n, l) => RecordAsync($"at {p} {o}>{n} {l}") : null);
         }
 
         public T At<T>(int index) => Assert.IsType<T>(Chat.Items[index]);
 
-        private Task Record(string call)
+        private Task RecordAsync(string call)
         {
             Opened.Add(call);
             return Task.CompletedTask;
