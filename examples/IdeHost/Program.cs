@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using EnvDTE;
+using GalviVo.Core.Ide;
 using GalviVo.Ide;
 using GalviVo.Ipc;
 using GalviVo.UI;
@@ -86,8 +87,9 @@ namespace GalviVo.Examples.IdeHost
                     var shown = host.LastComparison;
                     if (ReferenceEquals(shown, before))
                     {
-                        // No old side could be rebuilt, so the start opened the file at the edit instead.
-                        Document document = host.Dte.ActiveDocument;
+                        // No old side could be rebuilt, so the start opened the file at the edit instead;
+                        // a file it cannot read opens nothing, and the active document is an earlier one.
+                        Document document = File.Exists(WorkspacePath.Absolute(edit.Path, Path.GetDirectoryName(host.SolutionFile))) ? host.Dte.ActiveDocument : null;
                         Console.WriteLine(document == null ? "  nothing opened" : $"  file opened: {document.FullName}:{((TextSelection)document.Selection).CurrentLine}");
                         continue;
                     }
