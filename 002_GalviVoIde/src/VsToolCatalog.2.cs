@@ -122,6 +122,7 @@ public sealed partial class VsToolCatalog : IToolCatalog
         var found = new List<EnvDTE.Breakpoint>();
         var removed = new List<object>();
         int keptByTheUser = 0;
+        int fromOtherConversations = 0;
         try
         {
             foreach (EnvDTE.Breakpoint raw in _dte.Debugger.Breakpoints)
@@ -143,6 +144,8 @@ public sealed partial class VsToolCatalog : IToolCatalog
                 else
                 {
                     keptByTheUser++;
+                    // Kept only by the scope: 'all' with the same file filter would remove it.
+                    if (inFile) fromOtherConversations++;
                 }
             }
         }
@@ -177,10 +180,10 @@ public sealed partial class VsToolCatalog : IToolCatalog
 
         var notes = new List<string>();
         // This hint appears only on a default-scope clear that found nothing here while agent
-        // breakpoints from other conversations remain.
-        if (found.Count == 0 && !everywhere && keptByTheUser > 0)
+        // breakpoints from other conversations remain in the filtered file, or anywhere without a filter.
+        if (found.Count == 0 && !everywhere && fromOtherConversations > 0)
         {
-            notes.Add(Plural(keptByTheUser, "breakpoint") +
+            notes.Add(Plural(fromOtherConversations, "breakpoint") +
                 " set in earlier conversations remain; clearing with scope 'all' would remove those as well.");
         }
 

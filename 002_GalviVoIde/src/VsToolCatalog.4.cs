@@ -36,7 +36,7 @@ namespace GalviVo.Ide
         private async System.Threading.Tasks.Task ReadErrorListTableAsync(DiagnosticSeverity minSeverity, string fileFilter, bool excludeCompilerCodes, DiagnosticDeduper deduper, List<ToolDiagnostic> result, CancellationToken cancellationToken)
         {
             await Microsoft.VisualStudio.Shell.ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
-            foreach (var d in ReadErrorListTable(includeWarnings: false))
+            foreach (var d in ReadErrorListTable(includeWarnings: true))
             {
                 if (d.Severity < minSeverity || !MatchesFileFilter(d.File, fileFilter)) continue;
                 if (excludeCompilerCodes && IsCompilerCode(d.Code)) continue;

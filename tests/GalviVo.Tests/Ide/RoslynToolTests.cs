@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
+using GalviVo.Ide;
 using Xunit;
 
 namespace GalviVo.Tests.Ide
@@ -25,6 +27,14 @@ namespace GalviVo.Tests.Ide
             payload = sample.CallJson("get_diagnostics", "{\"file\":\"Nowhere.cs\"}", out _);
             Assert.Equal(0, payload.GetProperty("total").GetInt32());
             Assert.Contains("no file in the solution matches 'Nowhere.cs'", payload.GetProperty("note").GetString());
+
+            // Without a Roslyn workspace the Error List is the only source: the build's warning is read from it.
+            sample.Call("build_solution", "{}");
+            using var listOnly = new GalviVoStart(sample.Host.Dte, null);
+            var listed = sample.Host.JoinableTaskFactory.Run(() => listOnly.Tools.CallAsync("get_diagnostics", "{}", CancellationToken.None));
+            using var doc = JsonDocument.Parse(listed.Text);
+            Assert.Equal("errorList", doc.RootElement.GetProperty("items").EnumerateArray().Single().GetProperty("source").GetString());
+            Assert.Equal(1, doc.RootElement.GetProperty("warnings").GetInt32());
         }
 
         [Fact]
