@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using GalviVo.Core.Ide;
 using Microsoft.VisualStudio.Threading;
 
-#region RoslynOut
-
 namespace GalviVo.Ide
 {
     public sealed partial class VsToolCatalog : IToolCatalog
@@ -50,5 +48,3 @@ namespace GalviVo.Ide
         }
     }
 }
-
-#endregion RoslynOut

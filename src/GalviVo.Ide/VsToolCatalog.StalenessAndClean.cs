@@ -14,11 +14,11 @@ namespace GalviVo.Ide;
 
 public sealed partial class VsToolCatalog : IToolCatalog
 {
-    // --- project staleness (issue #257) ---
+    // --- project staleness ---
 
     /// <summary>
     /// Files in the write journal whose edits may not have reached a compiled
-    /// project (issue #257):
+    /// project:
     /// <list type="bullet">
     /// <item>a loaded project file that was written;</item>
     /// <item>an import file, reported against the loaded projects under its
@@ -126,10 +126,10 @@ public sealed partial class VsToolCatalog : IToolCatalog
         }
         catch (Exception ex)
         {
-            // A total function (issue #257): any failure of this probe must not
+            // A total function: any failure of this probe must not
             // become a build error. No notes; the build runs unannotated.
             ToolErrorLog.Write("build_solution",
-                new InvalidOperationException("project staleness assessment failed (issue #257); reported nothing", ex));
+                new InvalidOperationException("project staleness assessment failed; reported nothing", ex));
             return Array.Empty<ProjectStalenessNote>();
         }
     }
@@ -144,16 +144,16 @@ public sealed partial class VsToolCatalog : IToolCatalog
         SolutionBuild build, DateTime deadline, CancellationToken cancellationToken)
     {
         await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
-        // Subscribe before starting the clean: the wait is event-based (issue
-        // #250 — no STA spin), so the subscription must be in place before
+        // Subscribe before starting the clean: the wait is event-based (no STA
+        // spin), so the subscription must be in place before
         // Clean can fire its events.
         SolutionUpdateWaiter waiter = SolutionUpdateWaiter.TryAdvise();
         if (waiter == null)
         {
             // The build manager service was unavailable, so the clean runs
-            // synchronously right here on the UI thread (issue #250 fallback).
+            // synchronously right here on the UI thread.
             ToolErrorLog.Write("build_solution",
-                new InvalidOperationException("SVsSolutionBuildManager unavailable; the clean ran synchronously on the UI thread (issue #250 fallback)"));
+                new InvalidOperationException("SVsSolutionBuildManager unavailable; the clean ran synchronously on the UI thread"));
             build.Clean(true);
             await TaskScheduler.Default;
             // The synchronous clean gives no outcome event; success is read from LastBuildInfo,
@@ -171,7 +171,7 @@ public sealed partial class VsToolCatalog : IToolCatalog
             if (cleanBudget < TimeSpan.Zero) cleanBudget = TimeSpan.Zero;
             using (CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
-                // Event-driven wait (issue #250): either the clean's completion
+                // Event-driven wait: either the clean's completion
                 // event or the remaining budget, whichever comes first.
                 Task firstArrival = await Task.WhenAny(waiter.Completed, Task.Delay(cleanBudget, linked.Token)).ConfigureAwait(false);
                 // Cancels the pending delay once the completion event wins, so its timer does not
