@@ -11,7 +11,7 @@ namespace GalviVo.Core.Ide
     public enum TestProjectKind
     {
         /// <summary>Opted into the Microsoft Testing Platform runner.</summary>
-        McpTestSdk,
+        MicrosoftTestingPlatform,
         /// <summary>An SDK-style project referencing Microsoft.NET.Test.Sdk (VSTest).</summary>
         VsTest,
         /// <summary>An old-style .NET Framework test project, run through vstest.console.</summary>
@@ -82,7 +82,7 @@ namespace GalviVo.Core.Ide
                     || Opted("EnableMSTestRunner") || Opted("EnableNUnitRunner") || Opted("IsTestingPlatformApplication")))
                 {
                     // xunit.v3 under the platform takes its own --filter-* options, not the expression.
-                    found.Add(new TestProject(path, TestProjectKind.McpTestSdk, references.Contains("xunit.v3", StringComparer.OrdinalIgnoreCase) ? FilterDialect.None : dialect));
+                    found.Add(new TestProject(path, TestProjectKind.MicrosoftTestingPlatform, references.Contains("xunit.v3", StringComparer.OrdinalIgnoreCase) ? FilterDialect.None : dialect));
                 }
                 else if (sdkStyle && references.Contains("Microsoft.NET.Test.Sdk", StringComparer.OrdinalIgnoreCase))
                 {

@@ -136,8 +136,7 @@ namespace GalviVo.Ide
                 yield break;
             }
 
-            // solution folder project kind
-            if (!string.Equals(kind, "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(kind, EnvDTE80.ProjectKinds.vsProjectKindSolutionFolder, StringComparison.OrdinalIgnoreCase))
             {
                 yield return project;
                 yield break;

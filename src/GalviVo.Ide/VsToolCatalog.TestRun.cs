@@ -132,7 +132,7 @@ namespace GalviVo.Ide
                 else
                 {
                     // A Microsoft Testing Platform project is its own runner: it is run with the platform's options.
-                    args = (test.Kind == TestProjectKind.McpTestSdk
+                    args = (test.Kind == TestProjectKind.MicrosoftTestingPlatform
                             ? "run --project " + TestRunCommands.Quote(test.ProjectFile) + " -c " + TestRunCommands.Quote(configuration) + " -- --report-trx --report-trx-filename " + TestRunCommands.Quote(name + ".trx")
                             : "test " + TestRunCommands.Quote(test.ProjectFile) + " -c " + TestRunCommands.Quote(configuration) + " --logger " + TestRunCommands.Quote("trx;LogFileName=" + name + ".trx"))
                         + " --results-directory " + TestRunCommands.Quote(runFolder)

@@ -11,8 +11,6 @@ using GalviVo.Core.Ide;
 using EnvDTE;
 using EnvDTE80;
 using Microsoft.VisualStudio.Shell;
-using ErrorItem = EnvDTE80.ErrorItem;
-using VsThreadHelper = Microsoft.VisualStudio.Shell.ThreadHelper;
 using Breakpoints = GalviVo.Core.Ide.Breakpoints;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -62,7 +60,7 @@ namespace GalviVo.Ide
         ///   <param name="deadline">An absolute deadline, rather than restarting <see cref="BuildTimeout"/>.</param>
         private static async System.Threading.Tasks.Task<(bool Ok, bool? Cancelled)> RunBuildWitnessedAsync(SolutionBuild build, Action start, CancellationToken cancellationToken, DateTime? deadline = null)
         {
-            await VsThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
             // A build already in progress is not started over.
             if (build.BuildState == vsBuildState.vsBuildStateInProgress) return (Ok: false, null);
             // The witness is advised before the build starts, so a build-finished event fired early is not missed.
@@ -98,7 +96,7 @@ namespace GalviVo.Ide
                 // Switching back uses CancellationToken.None so that the witness is always
                 // disposed on the UI thread, even when the caller cancelled the wait that ended
                 // the try block.
-                await VsThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(CancellationToken.None);
+                await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(CancellationToken.None);
                 witness?.Dispose();
             }
         }
@@ -117,7 +115,7 @@ namespace GalviVo.Ide
                 cancellationToken.ThrowIfCancellationRequested();
                 // BuildState is read on the UI thread, so each poll switches back after the delay
                 // resumed on a pool thread.
-                await VsThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
+                await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
                 if (build.BuildState == vsBuildState.vsBuildStateDone) return;
                 // The timeout is checked only after the state check, so a build that finishes
                 // exactly at the deadline still counts as done.
@@ -173,7 +171,7 @@ namespace GalviVo.Ide
 
         private async System.Threading.Tasks.Task<ToolResult> RunTestsAsync(string argumentsJson, CancellationToken cancellationToken)
         {
-            await VsThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
             var solution = _dte.Solution;
             // An unsaved or empty solution has no FullName, and results and relative paths are
             // rooted at its directory, so it is refused here.
@@ -240,7 +238,7 @@ namespace GalviVo.Ide
             // Legacy output assemblies are resolved before the build so that the run knows which
             // files to execute afterwards.
             var legacyAssemblies = await ResolveLegacyOutputAssembliesAsync(testProjects, cancellationToken).ConfigureAwait(false);
-            TestRunDebugLog.Write($"run_tests: mtp={testProjects.Count(t => t.Kind == TestProjectKind.McpTestSdk)} classic={testProjects.Count(t => t.Kind == TestProjectKind.VsTest)} legacy={testProjects.Count(t => t.Kind == TestProjectKind.LegacyDotNetFramework)}, config={configuration}, filter={filterSpec.Describe()}, runsettings={runSettings.Item1 ?? "(none)"}");
+            TestRunDebugLog.Write($"run_tests: mtp={testProjects.Count(t => t.Kind == TestProjectKind.MicrosoftTestingPlatform)} classic={testProjects.Count(t => t.Kind == TestProjectKind.VsTest)} legacy={testProjects.Count(t => t.Kind == TestProjectKind.LegacyDotNetFramework)}, config={configuration}, filter={filterSpec.Describe()}, runsettings={runSettings.Item1 ?? "(none)"}");
 
             // A build failure returns its own ToolResult and stops the run before any tests
             // execute.
@@ -279,7 +277,7 @@ namespace GalviVo.Ide
             if (string.IsNullOrWhiteSpace(file))
                 return new ToolResult(true, Json.Object(("error", "missing required 'file' argument")));
 
-            await VsThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
 
             // Relative paths are resolved against RelativePathRoot. If there is no root they stay
             // relative and are refused just below.
@@ -312,7 +310,7 @@ namespace GalviVo.Ide
             try { requested = ReadBreakpointSpecs(argumentsJson); }
             catch (JsonException) { return new ToolResult(true, Json.Object(("error", "arguments were not valid JSON"))); }
 
-            await VsThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
             // Prepare validates the whole batch first. Any batch error refuses every breakpoint,
             // so none are set partially.
             var batch = Breakpoints.Prepare(requested, RelativePathRoot(), allowExpressions);

@@ -38,8 +38,8 @@ namespace GalviVo.Tests.CoreIde
             };
             var found = TestProjects.Classify(paths).ToDictionary(t => Path.GetFileNameWithoutExtension(t.ProjectFile), t => (t.Kind, t.Dialect));
             Assert.Equal((TestProjectKind.VsTest, FilterDialect.XUnit), found["X"]);
-            Assert.Equal((TestProjectKind.McpTestSdk, FilterDialect.MSTest), found["M"]);
-            Assert.Equal((TestProjectKind.McpTestSdk, FilterDialect.None), found["V3"]);
+            Assert.Equal((TestProjectKind.MicrosoftTestingPlatform, FilterDialect.MSTest), found["M"]);
+            Assert.Equal((TestProjectKind.MicrosoftTestingPlatform, FilterDialect.None), found["V3"]);
             Assert.Equal((TestProjectKind.VsTest, FilterDialect.None), found["T"]);
             Assert.Equal((TestProjectKind.LegacyDotNetFramework, FilterDialect.NUnit), found["N"]);
             Assert.Equal(5, found.Count);
