@@ -109,12 +109,12 @@ namespace GalviVo.Core.Ide
                 return at > 0 ? at : fallback;
             }
 
-            int reported = LocateHunk(curN, newN, reportedLine);
-            if (reported < 0)
+            int hunkAt = LocateHunk(curN, newN, reportedLine);
+            if (hunkAt < 0)
             {
                 return fallback;
             }
-            return LineAt(curN, reported);
+            return LineAt(curN, hunkAt);
         }
 
         /// <summary>

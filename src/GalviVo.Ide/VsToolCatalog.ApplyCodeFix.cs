@@ -271,8 +271,8 @@ namespace GalviVo.Ide
                 remaining = stillOffered.Count;
                 // Columns are reported only for line scope and lines only for document scope,
                 // matching the two forms of the "more" message below.
-                remainingColumns = remaining <= 0 || scope != CodeFixScope.Line ? null : stillOffered.Select(r => r.Item2).Distinct().OrderBy(c => c).ToList();
-                remainingLines = remaining > 0 && scope == CodeFixScope.Document ? stillOffered.Select(r => r.Item1).Distinct().OrderBy(l => l).ToList() : null;
+                remainingColumns = remaining <= 0 || scope != CodeFixScope.Line ? null : stillOffered.Select(r => r.Column).Distinct().OrderBy(c => c).ToList();
+                remainingLines = remaining > 0 && scope == CodeFixScope.Document ? stillOffered.Select(r => r.Line).Distinct().OrderBy(l => l).ToList() : null;
             }
 
             var where = appliedScope == CodeFixScope.Document ? "to every occurrence in '" + document.Name + "'" : $"at line {fixLine}, column {fixColumn}";

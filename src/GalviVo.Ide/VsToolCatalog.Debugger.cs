@@ -121,14 +121,14 @@ public sealed partial class VsToolCatalog : IToolCatalog
 
         var found = new List<EnvDTE.Breakpoint>();
         var removed = new List<object>();
-        int keptByTheUser = 0;
+        int keptOutOfScope = 0;
         int fromOtherConversations = 0;
         try
         {
             foreach (EnvDTE.Breakpoint raw in _dte.Debugger.Breakpoints)
             {
                 // Unreadable and user-set breakpoints are skipped entirely, so they are neither
-                // removed nor counted in keptByTheUser.
+                // removed nor counted in keptOutOfScope.
                 if (!TryDescribe(raw, out BreakpointFacts facts) || !GalviVo.Core.Ide.Breakpoints.IsAgentTag(facts.Tag))
                 {
                     continue;
@@ -143,7 +143,7 @@ public sealed partial class VsToolCatalog : IToolCatalog
                 }
                 else
                 {
-                    keptByTheUser++;
+                    keptOutOfScope++;
                     // Kept only by the scope: 'all' with the same file filter would remove it.
                     if (inFile) fromOtherConversations++;
                 }
@@ -200,7 +200,7 @@ public sealed partial class VsToolCatalog : IToolCatalog
             summary,
             scope = everywhere ? "all" : "conversation",
             removedCount = deleted,
-            keptCount = keptByTheUser + (found.Count - deleted),
+            keptCount = keptOutOfScope + (found.Count - deleted),
             removed,
             notes = notes.Count > 0 ? notes : null,
         };
@@ -242,7 +242,7 @@ public sealed partial class VsToolCatalog : IToolCatalog
 
         if (read.Outcome == DebugPaneOutcome.NeverWritten)
         {
-            var unused = new
+            var neverWritten = new
             {
                 tool = "Debug",
                 summary = read.Summary,
@@ -250,7 +250,7 @@ public sealed partial class VsToolCatalog : IToolCatalog
                 totalLines = 0,
                 text = (string?)null,
             };
-            return new ToolResult(false, JsonSerializer.Serialize(unused, JsonOptions));
+            return new ToolResult(false, JsonSerializer.Serialize(neverWritten, JsonOptions));
         }
 
         string text = read.Text;
@@ -260,8 +260,8 @@ public sealed partial class VsToolCatalog : IToolCatalog
         IReadOnlyList<string> matching = OutputTail.LinesContaining(text, contains);
         IReadOnlyList<string> selected = OutputTail.LastLines(matching, tailLines);
         // TrimEnd drops a trailing newline so it does not add a blank last line; Keep then caps
-        // the payload at MaxBuildOutputChars.
-        string payload = OutputTail.Keep(string.Join("\n", selected).TrimEnd(), MaxBuildOutputChars, out bool wasTrimmed);
+        // the payload at MaxOutputChars.
+        string payload = OutputTail.Keep(string.Join("\n", selected).TrimEnd(), MaxOutputChars, out bool wasTrimmed);
         int returned = payload.Length == 0 ? 0 : payload.Split('\n').Length;
         // Truncation covers both the character cap and the tailLines limit, e.g. 40 matching lines
         // with tailLines 10 returns 10 and reports matchingLines 40.

@@ -90,7 +90,7 @@ namespace GalviVo.Ide
         private const int MaxDocLength = 500;
 
         /// <summary>Cap on output text returned in one payload.</summary>
-        private const int MaxBuildOutputChars = 20000;
+        private const int MaxOutputChars = 20000;
 
         /// <summary>The folder relative paths are measured from: the open solution's, else none.</summary>
         private string RelativePathRoot()

@@ -173,12 +173,12 @@ namespace GalviVo.Ide
                 }
                 // Only the first summary element anywhere in the XML is used. If there is none,
                 // the result is null even when other tags such as remarks are present.
-                var root = XDocument.Parse(xml).Descendants("summary").FirstOrDefault();
-                if (root == null)
+                var summary = XDocument.Parse(xml).Descendants("summary").FirstOrDefault();
+                if (summary == null)
                 {
                     return null;
                 }
-                var text = string.Concat(root.Nodes().Select(DocNodeText));
+                var text = string.Concat(summary.Nodes().Select(DocNodeText));
                 // Doc comments span several source lines. Collapsing every run of whitespace into
                 // one space is what makes the result a single line.
                 text = Regex.Replace(text, @"\s+", " ").Trim();

@@ -102,7 +102,7 @@ public sealed partial class VsToolCatalog : IToolCatalog
             // Importers that are themselves reported stale are left out of import notes, so no
             // project is named twice.
             var staleProjectSet = new HashSet<string>(staleProjects.Select(p => p.Path), StringComparer.OrdinalIgnoreCase);
-            List<OrphanedSourceFile> stale = candidateSources
+            List<OrphanedSourceFile> orphans = candidateSources
                 .Select(c => ToOrphanedSourceFile(c.File, c.Owner, compiledFiles, styles)).ToList();
             var imports = new List<StaleImportFile>();
             foreach (string import in candidateImports)
@@ -116,7 +116,7 @@ public sealed partial class VsToolCatalog : IToolCatalog
                     .Select(p => p.File).ToList();
                 if (importers.Count > 0) imports.Add(new StaleImportFile(import, importers));
             }
-            return ProjectStaleness.Describe(stale, staleProjects, imports);
+            return ProjectStaleness.Describe(orphans, staleProjects, imports);
         }
         catch (OperationCanceledException)
         {

@@ -39,7 +39,7 @@ namespace GalviVo.Ide
                 // This checks only whether any error is present against the build outcome, not
                 // which errors. A failed build with zero errors listed keeps the loop sampling
                 // until the deadline.
-                var roughlySameErrors = sample.Any(d => d.Severity == DiagnosticSeverity.Error) == !succeeded;
+                var errorsMatchOutcome = sample.Any(d => d.Severity == DiagnosticSeverity.Error) == !succeeded;
                 var elapsed = (int)(DateTime.UtcNow - start).TotalMilliseconds;
                 var emptyFloorNotMetYet = sample.Count == 0 && elapsed < ErrorListEmptyFloorMs;
                 // Convergence needs three things at once: two samples in a row with the same
@@ -47,7 +47,7 @@ namespace GalviVo.Ide
                 // at least the empty floor elapsed. Without that floor, an error list that has
                 // been cleared but not yet refilled would look settled. If the deadline passes
                 // first, the last sample is returned as is.
-                if (roughlySameErrors && sig == prevSig && !emptyFloorNotMetYet) break;
+                if (errorsMatchOutcome && sig == prevSig && !emptyFloorNotMetYet) break;
                 prevSig = sig;
             }
             return sample;
@@ -238,7 +238,7 @@ namespace GalviVo.Ide
             // Legacy output assemblies are resolved before the build so that the run knows which
             // files to execute afterwards.
             var legacyAssemblies = await ResolveLegacyOutputAssembliesAsync(testProjects, cancellationToken).ConfigureAwait(false);
-            TestRunDebugLog.Write($"run_tests: mtp={testProjects.Count(t => t.Kind == TestProjectKind.MicrosoftTestingPlatform)} classic={testProjects.Count(t => t.Kind == TestProjectKind.VsTest)} legacy={testProjects.Count(t => t.Kind == TestProjectKind.LegacyDotNetFramework)}, config={configuration}, filter={filterSpec.Describe()}, runsettings={runSettings.Item1 ?? "(none)"}");
+            TestRunDebugLog.Write($"run_tests: mtp={testProjects.Count(t => t.Kind == TestProjectKind.MicrosoftTestingPlatform)} classic={testProjects.Count(t => t.Kind == TestProjectKind.VsTest)} legacy={testProjects.Count(t => t.Kind == TestProjectKind.LegacyDotNetFramework)}, config={configuration}, filter={filterSpec.Describe()}, runsettings={runSettings.Path ?? "(none)"}");
 
             // A build failure returns its own ToolResult and stops the run before any tests
             // execute.

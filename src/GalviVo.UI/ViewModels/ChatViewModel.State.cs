@@ -24,7 +24,7 @@ namespace GalviVo.UI.ViewModels
         private readonly Func<string, int, Task> _openFile;
         private readonly Func<string, string, string, int?, Task> _openFileAtDiff;
         // The one write journal: the files the agent edited, which the build's staleness notes report.
-        private readonly FileWriteJournal _fileResolver;
+        private readonly FileWriteJournal _writes;
 
         // For the whole conversation, so late events of an earlier turn's tools still reach their rows.
         private readonly Dictionary<string, ToolItemViewModel> _toolsById = new Dictionary<string, ToolItemViewModel>(StringComparer.Ordinal);
@@ -51,19 +51,19 @@ namespace GalviVo.UI.ViewModels
         private string _pendingPermission;
         private ChatItemViewModel _highlightedItem;
 
-        /// <param name="fileResolver">The write journal each edit is noted in; may be null.</param>
+        /// <param name="writes">The write journal each edit is noted in; may be null.</param>
         /// <param name="agentPathRoot">The agent's working folder: relative paths are anchored, and shown, against it.</param>
         /// <param name="openDiff">Opens a diff of (path, old text, new text, line).</param>
         /// <param name="openFile">Opens (path, line); line 0 means no line.</param>
         /// <param name="openFileAtDiff">Opens (path, old text, new text, line) at the change.</param>
         public ChatViewModel(
-            FileWriteJournal fileResolver,
+            FileWriteJournal writes,
             string agentPathRoot,
             Func<string, string, string, int?, Task> openDiff,
             Func<string, int, Task> openFile,
             Func<string, string, string, int?, Task> openFileAtDiff)
         {
-            _fileResolver = fileResolver;
+            _writes = writes;
             AgentPathRoot = agentPathRoot;
             _openDiff = openDiff;
             _openFile = openFile;

@@ -56,15 +56,15 @@ namespace GalviVo.UI.ViewModels
                     bool hasShellFact = IsShellFact(ev.Kind, ev.RawInputJson);
                     // Shell facts keep the backend title; other tools get the display
                     // mapper's name, with the title as the last resort.
-                    string shellTitle = hasShellFact ? null : McpDisplayNameFor(ev.ToolName);
+                    string mcpTitle = hasShellFact ? null : McpDisplayNameFor(ev.ToolName);
                     // A missing call id gets a fresh id so the row can still be built. It is never
                     // registered, so later updates, output or completion events cannot reach it.
-                    var tool = new ToolItemViewModel(ev.ToolCallId ?? Guid.NewGuid().ToString(), shellTitle ?? cleanTitle, ev.Kind);
+                    var tool = new ToolItemViewModel(ev.ToolCallId ?? Guid.NewGuid().ToString(), mcpTitle ?? cleanTitle, ev.Kind);
                     tool.BackendTitle = cleanTitle;
                     tool.HasShellFact = hasShellFact;
                     // RawToolName is set only when the mapper supplied the title. Updates use a
                     // null value to mean the title came from the backend.
-                    tool.RawToolName = shellTitle == null ? null : ev.ToolName.Trim();
+                    tool.RawToolName = mcpTitle == null ? null : ev.ToolName.Trim();
                     tool.InputDetail = FormatToolInput(ev.RawInputJson, ev.ToolName);
                     tool.Description = IntentBeside(tool.Title, ExtractToolIntent(ev.RawInputJson, ev.ToolName));
                     tool.IsSubagentLaunch = ev.IsSubagentLaunch.GetValueOrDefault();
@@ -108,10 +108,10 @@ namespace GalviVo.UI.ViewModels
                         // An update can switch a Shell row back to the mapper's name only while it
                         // carries no shell fact. HasShellFact only ever goes from false to true
                         // here.
-                        string shellTitle = tool.HasShellFact ? null : McpDisplayNameFor(ev.ToolName);
-                        if (shellTitle != null)
+                        string mcpTitle = tool.HasShellFact ? null : McpDisplayNameFor(ev.ToolName);
+                        if (mcpTitle != null)
                         {
-                            tool.Title = shellTitle;
+                            tool.Title = mcpTitle;
                             tool.RawToolName = ev.ToolName.Trim();
                         }
                         else if (tool.HasShellFact || (tool.RawToolName == null && !string.IsNullOrEmpty(ev.Title)))
@@ -237,14 +237,14 @@ namespace GalviVo.UI.ViewModels
                     {
                         SetStreaming(null);
                     }
-                    if (_fileResolver != null)
+                    if (_writes != null)
                     {
                         // The file is marked as written on every edit event, including re-sends
                         // that only update an existing row.
                         string editPath = ev.Path;
                         if (editPath != null && editPath.Length > 0)
                         {
-                            _fileResolver.NoteFileWritten(WorkspacePath.Absolute(editPath, AgentPathRoot)); // host-side state: fresh disk content beats the stale backup
+                            _writes.NoteFileWritten(WorkspacePath.Absolute(editPath, AgentPathRoot)); // host-side state: fresh disk content beats the stale backup
                         }
                     }
                     // Without a call id there is no key. Such an edit always adds a new row and
@@ -604,7 +604,7 @@ namespace GalviVo.UI.ViewModels
             }
             for (int i = 0; i < targets.Count; i++)
             {
-                string path = targets[i].Item1;
+                string path = targets[i].Path;
                 try
                 {
                     // Relative paths stay relative when AgentPathRoot is empty or null.
@@ -612,7 +612,7 @@ namespace GalviVo.UI.ViewModels
                     {
                         // Path.Combine throws on invalid path characters in this framework. The
                         // catch keeps the path as given.
-                        targets[i] = (Path.Combine(AgentPathRoot, path), targets[i].Item2);
+                        targets[i] = (Path.Combine(AgentPathRoot, path), targets[i].Line);
                     }
                 }
                 catch { /* malformed path segment — keep it as given */ }
