@@ -34,8 +34,8 @@ namespace GalviVo.Core.Ide
             // This message forbids other ways of writing, because the read-only refusal reflects a
             // choice the user made.
             return $"{path} is marked read-only and Visual Studio was not permitted to make it writable, so "
-                + $"nothing was written and the file is unchanged. Ask the user to clear the read-only "
-                + $"attribute (or to allow the prompt) and try again. Do not write the file another way — "
+                + "nothing was written and the file is unchanged. Ask the user to clear the read-only "
+                + "attribute (or to allow the prompt) and try again. Do not write the file another way — "
                 + "a shell command would bypass a refusal the user made deliberately.";
         }
     }

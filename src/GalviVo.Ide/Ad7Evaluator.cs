@@ -150,7 +150,7 @@ namespace GalviVo.Ide
             var filter = Guid.Empty;
             if (property.EnumChildren(InfoFields, 10, ref filter, enum_DBG_ATTRIB_FLAGS.DBG_ATTRIB_ACCESS_ALL, null, TimeoutMs, out var members) != 0 || members == null)
                 return DebugExpansion.YieldedNothing;
-            int? total = members.GetCount(out uint count) == 0 ? (int)count : (int?)null;
+            int? total = members.GetCount(out uint count) == 0 ? (int)count : null;
             var one = new DEBUG_PROPERTY_INFO[1];
             int read = 0;
             while (members.Next(1, one, out uint fetched) == 0 && fetched == 1)
@@ -160,7 +160,7 @@ namespace GalviVo.Ide
                 // Synthetic nodes ("Static members", "Raw View") carry no type and are not listed.
                 if (!DebugValueRules.IsRealMember(child)) continue;
                 DebugOmissionReason? cut = children.Count == MaxChildren ? DebugOmissionReason.ChildLimit
-                    : !budget.TryTake() ? DebugOmissionReason.BudgetExhausted : (DebugOmissionReason?)null;
+                    : !budget.TryTake() ? DebugOmissionReason.BudgetExhausted : null;
                 if (cut != null)
                 {
                     // The child in hand is the one left out whose name is known.
@@ -199,7 +199,7 @@ namespace GalviVo.Ide
         {
             var filter = Guid.Empty;
             return property.EnumChildren(InfoFields, 10, ref filter, enum_DBG_ATTRIB_FLAGS.DBG_ATTRIB_ACCESS_ALL, null, TimeoutMs, out var members) == 0
-                && members != null && members.GetCount(out uint count) == 0 ? (int)count : (int?)null;
+                && members != null && members.GetCount(out uint count) == 0 ? (int)count : null;
         }
 
         private static void Check(int hr, string what)

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using EnvDTE;
 using EnvDTE80;
-using GalviVo.Core.Ide;
 using Microsoft.VisualStudio.Shell;
 
 namespace GalviVo.Ide

@@ -267,7 +267,7 @@ namespace GalviVo.Ide
                 // snapshot, so it reflects what the fix actually left. Line scope restricts the
                 // count to the requested line; document scope passes null to search the whole
                 // file.
-                var stillOffered = await FindFixableLocationsAsync(diagnosticId, chosen.action.Title, current, document.Id, cancellationToken, scope != CodeFixScope.Document ? lineNumber : (int?)null).ConfigureAwait(false);
+                var stillOffered = await FindFixableLocationsAsync(diagnosticId, chosen.action.Title, current, document.Id, cancellationToken, scope != CodeFixScope.Document ? lineNumber : null).ConfigureAwait(false);
                 remaining = stillOffered.Count;
                 // Columns are reported only for line scope and lines only for document scope,
                 // matching the two forms of the "more" message below.

@@ -197,7 +197,7 @@ namespace GalviVo.Ide
 
         private static OrphanedSourceFile ToOrphanedSourceFile(string file, string owner, ISet<string> compiledFiles, Dictionary<string, ProjectStyle?> styles)
         {
-            return new OrphanedSourceFile(file, owner, owner == null ? null : StyleOf(owner, styles), compiledFiles == null ? (bool?)null : compiledFiles.Contains(file));
+            return new OrphanedSourceFile(file, owner, owner == null ? null : StyleOf(owner, styles), compiledFiles == null ? null : compiledFiles.Contains(file));
         }
     }
 }

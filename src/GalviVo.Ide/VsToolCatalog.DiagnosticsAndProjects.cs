@@ -50,7 +50,7 @@ namespace GalviVo.Ide
                 await ReadErrorListTableAsync(minSeverity, fileFilter, false, deduper, diagnostics, cancellationToken).ConfigureAwait(false);
             }
             // OrderByDescending is stable, so within a severity the order of collection is kept.
-            return diagnostics.OrderByDescending(d => (int)d.Severity).ToList();
+            return diagnostics.OrderByDescending(d => d.Severity).ToList();
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading;
-using System.Threading.Tasks;
 using GalviVo.Core.Ide;
 using Microsoft.VisualStudio.Threading;
 

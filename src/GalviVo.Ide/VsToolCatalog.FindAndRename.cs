@@ -1,5 +1,4 @@
 using System;
-using System.Resources;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
@@ -12,8 +11,6 @@ using GalviVo.Core.Ide;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.FindSymbols;
 using Microsoft.CodeAnalysis.Rename;
-using Microsoft.CodeAnalysis.Text;
-using Microsoft.VisualStudio.LanguageServices;
 using Microsoft.VisualStudio.Shell;
 
 namespace GalviVo.Ide
@@ -457,7 +454,7 @@ namespace GalviVo.Ide
                 // may then mean its project was never loaded.
                 var note = WorkspaceScopeNote();
                 return new ToolResult(true, Json.Object(("error",
-                    note != null ? $"cannot rename '" + query + "': " + note : $"no source symbol named '" + query + "' was found (a symbol from a referenced assembly cannot be renamed)")));
+                    note != null ? "cannot rename '" + query + "': " + note : "no source symbol named '" + query + "' was found (a symbol from a referenced assembly cannot be renamed)")));
             }
             // A rename must target exactly one symbol. With several matches nothing is changed,
             // and up to 25 candidates are listed so the caller can pick a qualified name.
@@ -485,7 +482,7 @@ namespace GalviVo.Ide
             // to foo, is still allowed through.
             if (string.Equals(symbol.Name, newName, StringComparison.Ordinal))
             {
-                return new ToolResult(true, Json.Object(("error", $"the symbol is already named '" + newName + "'")));
+                return new ToolResult(true, Json.Object(("error", "the symbol is already named '" + newName + "'")));
             }
 
             Solution renamed;

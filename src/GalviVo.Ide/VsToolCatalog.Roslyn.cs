@@ -260,7 +260,7 @@ namespace GalviVo.Ide
             bool positioned = diagnostic.Location.IsInSource;
             return new ToolDiagnostic
             {
-                Severity = (DiagnosticSeverity)(int)diagnostic.Severity,
+                Severity = (DiagnosticSeverity)diagnostic.Severity,
                 Source = source,
                 ProjectName = projectName,
                 File = positioned ? span.Path : null,

@@ -41,7 +41,7 @@ public sealed partial class VsToolCatalog : IToolCatalog
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
             // A solution with no file yields no directory, so only sources under a project
             // directory can count.
-            string slnDir = DirectoryOf(((_Solution)solution)?.FullName);
+            string slnDir = DirectoryOf(solution?.FullName);
             var loaded = new List<(string File, string Dir)>();
             foreach (Project project in EnumerateProjects(solution, null))
             {

@@ -1,7 +1,6 @@
 // Stands in for Visual Studio (the host): its automation (EnvDTE) and debugger (AD7) interfaces have
 // hundreds of members, so each object is a plain class holding only what GalviVo calls, and a
 // DispatchProxy forwards each call by name to it. A member the plain class lacks fails with E_NOTIMPL.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Input;
 using GalviVo.Core;
 using GalviVo.Core.Ide;
 using GalviVo.Ipc;
@@ -54,8 +50,6 @@ namespace GalviVo.UI.ViewModels
                     // mapper's name when it gives one, and otherwise falls back to the collapsed
                     // title.
                     bool hasShellFact = IsShellFact(ev.Kind, ev.RawInputJson);
-                    // Shell facts keep the backend title; other tools get the display
-                    // mapper's name, with the title as the last resort.
                     string mcpTitle = hasShellFact ? null : McpDisplayNameFor(ev.ToolName);
                     // A missing call id gets a fresh id so the row can still be built. It is never
                     // registered, so later updates, output or completion events cannot reach it.
@@ -831,7 +825,7 @@ namespace GalviVo.UI.ViewModels
                 return e.TryGetProperty(name, out var p)
                     && (p.ValueKind == JsonValueKind.True || p.ValueKind == JsonValueKind.False)
                     ? p.GetBoolean()
-                    : (bool?)null;
+                    : null;
             }
             string Str(JsonElement e, string name)
             {

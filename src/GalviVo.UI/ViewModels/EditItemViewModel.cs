@@ -1,7 +1,5 @@
 using System;
-using System.Threading.Tasks;
 using GalviVo.Core.Ide;
-using GalviVo.Ipc;
 using GalviVo.UI.Mvvm;
 
 namespace GalviVo.UI.ViewModels

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using GalviVo.UI.Mvvm;
 
 namespace GalviVo.UI.ViewModels;
 

@@ -6,7 +6,6 @@ using EnvDTE;
 using EnvDTE80;
 using GalviVo.Core.Ide;
 using GalviVo.Ide;
-using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.StandIn;
 using Xunit;
 
