@@ -144,9 +144,8 @@ public sealed partial class VsToolCatalog : IToolCatalog
         SolutionBuild build, DateTime deadline, CancellationToken cancellationToken)
     {
         await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
-        // Subscribe before starting the clean: the wait is event-based (no STA
-        // spin), so the subscription must be in place before
-        // Clean can fire its events.
+        // Subscribe before starting the clean: the wait is event-based (no STA spin), so the
+        // subscription must be in place before Clean can fire its events.
         SolutionUpdateWaiter waiter = SolutionUpdateWaiter.TryAdvise();
         if (waiter == null)
         {
